@@ -1,0 +1,68 @@
+using System;
+using System.Windows.Input;
+
+namespace VideoOS.ACMServer.Wizard.WizardControl
+{
+    internal class RelayCommand : ICommand
+    {
+        #region Fields
+
+        private readonly Action _execute;
+        private readonly Func<bool> _canExecute;
+
+        #endregion
+
+        #region Constructors
+
+        public RelayCommand(Action execute)
+            : this(execute, null)
+        {
+        }
+
+        /// <summary>
+        /// execute is required. A null canExecute means the command is always executable.
+        /// </summary>
+        public RelayCommand(Action execute, Func<bool> canExecute)
+        {
+            if (execute == null)
+                throw new ArgumentNullException("execute");
+
+            _execute = execute;
+            _canExecute = canExecute;
+        }
+        #endregion
+
+        #region ICommand Members
+
+        [System.Diagnostics.DebuggerStepThrough]
+        public bool CanExecute(object parameter)
+        {
+            return _canExecute == null || _canExecute();
+        }
+
+        /// <summary>
+        /// Without canExecute the state never changes, so handlers aren't attached at all.
+        /// RequerySuggested holds handlers weakly, so subscribers must keep their own reference.
+        /// </summary>
+        public event EventHandler CanExecuteChanged
+        {
+            add
+            {
+                if (_canExecute != null)
+                    CommandManager.RequerySuggested += value;
+            }
+            remove
+            {
+                if (_canExecute != null)
+                    CommandManager.RequerySuggested -= value;
+            }
+        }
+
+        public void Execute(object parameter)
+        {
+            _execute();
+        }
+
+        #endregion
+    }
+}
