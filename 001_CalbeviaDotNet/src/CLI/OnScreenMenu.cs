@@ -282,11 +282,11 @@ namespace Calbevia.DotNet.CLI
                 if (vPagePrevKeys.Count() == 0)
                 {
                     // Pick a default from existing commands
-                    if (m_lstMenuItems.Where(t => t.Item1 == ConsoleKey.P).Count() > 0)
+                    if (m_lstMenuItems.Where(t => t.Item1 == ConsoleKey.P).Count() == 0)
                     {
                         AddPrevPage(ConsoleKey.P);
                     }
-                    else if (m_lstMenuItems.Where(t => t.Item1 == ConsoleKey.LeftArrow).Count() > 0)
+                    else if (m_lstMenuItems.Where(t => t.Item1 == ConsoleKey.LeftArrow).Count() == 0)
                     {
                         AddPrevPage(ConsoleKey.LeftArrow);
                     }
@@ -314,11 +314,11 @@ namespace Calbevia.DotNet.CLI
                 if (vPageNextKeys.Count() == 0)
                 {
                     // Pick a default from existing commands
-                    if (m_lstMenuItems.Where(t => t.Item1 == ConsoleKey.N).Count() > 0)
+                    if (m_lstMenuItems.Where(t => t.Item1 == ConsoleKey.N).Count() == 0)
                     {
                         AddNextPage(ConsoleKey.N);
                     }
-                    else if (m_lstMenuItems.Where(t => t.Item1 == ConsoleKey.RightArrow).Count() > 0)
+                    else if (m_lstMenuItems.Where(t => t.Item1 == ConsoleKey.RightArrow).Count() == 0)
                     {
                         AddNextPage(ConsoleKey.RightArrow);
                     }

@@ -320,15 +320,15 @@ namespace Calbevia.DotNet.IO
                     int nOpPage = nIndex / 10;
                     int nOption = nIndex % 10;
                     var conv = TypeDescriptor.GetConverter(prop.Key.GetType());
-                    // The key's text is shown in the label. The getter returns the value captured
-                    // when the menu was built, not a fresh lookup in the dictionary.
+                    // The key's text is shown in the label. The getter looks the value up in the
+                    // dictionary, so an edited entry shows its new value.
                     oUserMenu.AddTypeProperty(nOpPage, FromInt32(nOption), prop.Value.GetType(), "KeyValue [" + conv.ConvertToString(prop.Key)+"]", (o) =>
                     {
                         dict[prop.Key] = o;
                         return true;
                     }, () =>
                     {
-                        return prop.Value;
+                        return dict[prop.Key];
                     }, null);
                     nIndex++;
                 }

@@ -5,6 +5,22 @@ namespace Calbevia.DotNet.WindowsServiceHost
   using System;
   using System.ServiceProcess;
 
+  /// <summary>
+  /// A session change notification: why the session changed and which session it was.
+  /// </summary>
+  public class WindowsServiceHostSessionChangeDescription
+  {
+    public WindowsServiceHostSessionChangeDescription(WindowsServiceHostSessionChangeReason reason, int sessionId)
+    {
+      Reason = reason;
+      SessionId = sessionId;
+    }
+
+    public WindowsServiceHostSessionChangeReason Reason { get; }
+
+    public int SessionId { get; }
+  }
+
   internal static class WindowsServiceHostSessionChangeReasonExtensions
   {
     public static SessionChangeReason ToSessionChangeReason(this WindowsServiceHostSessionChangeReason eStatus)

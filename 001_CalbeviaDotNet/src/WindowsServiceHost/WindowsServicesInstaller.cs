@@ -214,6 +214,11 @@ namespace Calbevia.DotNet.WindowsServiceHost
         catch
         {
         }
+
+        foreach (var svcInstaller in m_lstInstallers.OfType<ServiceInstaller>())
+        {
+          svcInstaller.StartType = mode;
+        }
       }
     }
 
