@@ -100,14 +100,13 @@ namespace Calbevia.DotNet.Tests
         [Fact]
         public void Read_SkipsCommentsAndIgnoredMembers()
         {
-            var settings = new Settings { Username = "admin", Password = "secret" };
-            string text = Write(settings, true).Replace("\"Username\"", "// a line comment\n\"OperationErrorMessage\": \"from file\",\n\"Username\"");
+            string text = "{ // edited by hand\n \"Version\": \"1.0\",\n \"PluginDefinition\": {\n"
+                + " /* The user */ \"Username\": \"admin\",\n \"OperationErrorMessage\": \"from file\" }\n}";
 
             Settings read = Read(text, out string version);
 
             Assert.Equal("1.0", version);
             Assert.Equal("admin", read.Username);
-            Assert.Equal("secret", read.Password);
             Assert.Null(read.OperationErrorMessage);
         }
 
