@@ -386,7 +386,7 @@ namespace Calbevia.ACMServer.MipPlugin
 
                 ExceptionHelper.TryCatch(Logger, "GenerateAccessControlSystem -> SystemCreate", () =>
                 {
-                    Guid oserverCalculatedGd = oACMSClient.SystemCreate(this.Id, gdSystemKey).Result;
+                    Guid oserverCalculatedGd = oACMSClient.SystemCreate(AcmSvrId, gdSystemKey).Result;
 
                     if (gdSystemKey != oserverCalculatedGd)
                         Logger.Error("ERROR: GenerateAccessControlSystem( string ): System id doesn't match system created...");

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Calbevia.ACMServer.Attributes;
 using Calbevia.ACMServer.Client;
 using Calbevia.ACMServer.MipPlugin.Helpers;
-using Calbevia.ACMServer.MipPlugin.Listeners;
 using Calbevia.ACMServer.MipPlugin.Managers;
 using Calbevia.ACMServer.Plugins;
 using Calbevia.DotNet.Logging;
@@ -244,6 +242,7 @@ namespace Calbevia.ACMServer.MipPlugin
 
             // Hang on to our ACMServerClient in case the Create or Close call fails
             ACMServerClient oldClient = Client;
+            Guid oldId = Id;
 
             // Resolve ACSystem Id based on the new connection profile name and the plugin name
             //
@@ -273,14 +272,16 @@ namespace Calbevia.ACMServer.MipPlugin
             {
                 try
                 {
-                    // Closes using the new Id, not the Id that was in effect before it was
-                    // recomputed.
-                    oldClient.SystemClose(Id).GetAwaiter().GetResult();
+                    // Closes the old system, unless the profile maps to the same one, which the
+                    // new client now serves; the old client's notifications stop either way.
+                    if (oldId != Id)
+                        oldClient.SystemClose(oldId).GetAwaiter().GetResult();
                 }
                 catch (Exception e)
                 {
                     Logger.Error(e, "ERROR: updateConnProfileDataMembers");
                 }
+                oldClient.Dispose();
             }
         }
 

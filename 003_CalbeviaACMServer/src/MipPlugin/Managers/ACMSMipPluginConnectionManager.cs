@@ -10,6 +10,11 @@ using Calbevia.ACMServer.Client;
 namespace Calbevia.ACMServer.MipPlugin.Managers
 {
     /// <summary>
+    /// Reports a connection change for the server at the given address. True means it is connected.
+    /// </summary>
+    public delegate void AccessControllerConnectedStateChange(Uri uri, bool connected);
+
+    /// <summary>
     /// Connects, disconnects and validates credentials against the management server for one
     /// system. All errors are logged and swallowed.
     /// </summary>

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
-using Calbevia.ACMServer.Attributes;
-using Calbevia.ACMServer.Defaults;
 using Calbevia.ACMServer.MipPlugin.Helpers;
 using Calbevia.ACMServer.Plugins;
 using Calbevia.DotNet.Json;
@@ -240,10 +239,10 @@ namespace Calbevia.ACMServer.MipPlugin.Settings
                 {
                     using (MemoryStream iconMemStream = new MemoryStream())
                     {
-                        // Image.Save with no format argument writes the image's own raw format.
-                        // Icons that fail to encode are left out of the file rather than stopping
-                        // the write.
-                        icon.Icon.Save(iconMemStream);
+                        // Saving with the image's RawFormat keeps its own format; a format with
+                        // no encoder (an .ico) is saved as PNG. Icons that fail to encode are left
+                        // out of the file rather than stopping the write.
+                        icon.Icon.Save(iconMemStream, System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders().Any(c => c.FormatID == icon.Icon.RawFormat.Guid) ? icon.Icon.RawFormat : System.Drawing.Imaging.ImageFormat.Png);
                         string strBase64 = Convert.ToBase64String(iconMemStream.ToArray());
 
                         iconData.Add(new IconData { Key = icon.Key, IconBase64 = strBase64 });

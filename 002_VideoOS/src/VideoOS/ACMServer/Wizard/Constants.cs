@@ -27,5 +27,10 @@ namespace VideoOS.ACMServer.Wizard
         /// DWord, 1 when installed on disk, 0 otherwise.
         /// </summary>
         public const string IS_INSTALLED_ON_DISK = "IsInstalledOnDisk";
+        /// <summary>
+        /// DWord, the ACM server's port, and 1 when it is reached over SSL, 0 otherwise.
+        /// </summary>
+        public const string PORT = "Port";
+        public const string USE_SSL = "UseSSL";
     }
 }

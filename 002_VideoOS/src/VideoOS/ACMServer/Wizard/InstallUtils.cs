@@ -33,6 +33,15 @@ namespace VideoOS.ACMServer.Wizard
                 return s_oLogger;
             }
         }
+
+        /// <summary>
+        /// The folder of the wizard's assembly; the shipped MIP plugin files lie beside it.
+        /// </summary>
+        public static string ExecutingAssemblyPath
+        {
+            get { return Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName(false).CodeBase).LocalPath); }
+        }
+
         private static readonly string EVENT_SERVER_NAME = XProtectInfo.XProtectEventServerServiceName;
         private static readonly string MIPPLUGINS_DIR = XProtectInfo.MIPPluginFolder;
 
@@ -214,13 +223,13 @@ namespace VideoOS.ACMServer.Wizard
             // process.
             AssemblyBitness bitness = OsInfo.GetAssemblyBitness(ServiceProcessHelpers.GetServiceAssemblyPath(XProtectInfo.XProtectEventServerServiceName));
             string sDllDir = null;
-            if (AssemblyBitness.Bitness32 == bitness) { sDllDir = Path.Combine(App.ExecutingAssemblyPath, "MIPPlugin_x86"); }
-            else if (AssemblyBitness.Bitness64 == bitness) { sDllDir = Path.Combine(App.ExecutingAssemblyPath, "MIPPlugin_x64"); }
+            if (AssemblyBitness.x86 == bitness) { sDllDir = Path.Combine(ExecutingAssemblyPath, "MIPPlugin_x86"); }
+            else if (AssemblyBitness.x64 == bitness) { sDllDir = Path.Combine(ExecutingAssemblyPath, "MIPPlugin_x64"); }
             // Unknown bitness leaves sDllDir null, and Directory.Exists(null) is false, so that
             // case also falls back to the sibling project folder.
             if (!Directory.Exists(sDllDir)) // Allow this wizard to work when it's being run from source code using Visual Studio so that we don't have to have to MIP plugin in sub-folders.
             {
-                sDllDir = Path.Combine(App.ExecutingAssemblyPath, $@"..\VideoOS.ACMServer.MipPlugin");
+                sDllDir = Path.Combine(ExecutingAssemblyPath, $@"..\VideoOS.ACMServer.MipPlugin");
                 sDllDir = Path.GetFullPath(sDllDir);
             }
             return sDllDir;
@@ -256,8 +265,18 @@ namespace VideoOS.ACMServer.Wizard
         {
             // ServiceController caches Status, so Refresh is needed to see changes made by the
             // stop and start calls.
-            EventSvcController.Refresh();
-            return EventSvcController.Status;
+            // A service whose status can't be read (none installed, or no service control on
+            // this platform) counts as stopped, so there is nothing to stop or restart.
+            try
+            {
+                EventSvcController.Refresh();
+                return EventSvcController.Status;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, "InstallUtils.getEventServerStatus() - Failed to get the Event Server status.");
+                return ServiceControllerStatus.Stopped;
+            }
         }
 
         /// <summary>

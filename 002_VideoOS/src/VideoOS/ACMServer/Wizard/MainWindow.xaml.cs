@@ -4,7 +4,7 @@ using VideoOS.ACMServer.Wizard.ACMServerView;
 using VideoOS.ACMServer.Wizard.ACMServerViewModel;
 using VideoOS.ACMServer.Wizard.WizardControl;
 using VideoOS.ACMServer.Wizard.WizardControl.Models;
-using Calbevia.DotNet.IO.Xml;
+using VideoOS.ACMServer.Wizard.CoffeeView;
 using VideoOS.ACMServer.Wizard.WizardControl.Views;
 using System.ComponentModel;
 
@@ -98,11 +98,12 @@ namespace VideoOS.ACMServer.Wizard
                 return;
             }
 
-            // The Finish button acts twice. The first click disables Back and relabels the button
-            // Close, and the second click closes the window. The case-insensitive match needs
-            // Content to still be the Finish resource string.
+            // The Finish button acts twice. The first click runs the last step's OnFinish, disables
+            // Back and relabels the button Close, and the second click closes the window. The
+            // case-insensitive match needs Content to still be the Finish resource string.
             if (string.Compare(btnFinish.Content as string, Properties.Resources.MainWindow_FinishButtonTitle_Finish, true) == 0)
             {
+                WizardVM.ExecutingFinalAction = true;
                 btnBack.IsEnabled = false;
 
                 btnFinish.Content = Properties.Resources.MainWindow_FinishButtonTitle_Close;

@@ -356,7 +356,10 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
                     {
                         try
                         {
-                            InstallUtils.installPluginDef(this, strCalbeviaMIPPluginFolder);
+                            if (!InstallUtils.installPluginDef(this, strCalbeviaMIPPluginFolder))
+                            {
+                                throw new IOException($"Failed to install the plugin files into \"{strTargetDirectory}\".");
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -533,9 +536,10 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
                         // UseEncryptionAttribute makes the [JsonEncrypt] Password be stored
                         // encrypted.
                         var config = new JsonSerializerSettings() { SerializeComments = true, UseEncryptionAttribute = true };
-                        // The file wraps this object as {"version":"1.0","config":{...}};
-                        // properties marked JsonIgnore are left out.
-                        var jo = JObject.FromObject(new { version = "1.0", config = this }, JsonSerializer.Create(config));
+                        // The file wraps this object as {"Version":"1.0","PluginDefinition":{...}},
+                        // the names the MIP plugin's ACMSPluginSettings reads; properties marked
+                        // JsonIgnore are left out.
+                        var jo = JObject.FromObject(new { Version = "1.0", PluginDefinition = this }, JsonSerializer.Create(config));
                         writer.WriteLine(jo.ToString(Formatting.Indented));
                         writer.Close();
                     }

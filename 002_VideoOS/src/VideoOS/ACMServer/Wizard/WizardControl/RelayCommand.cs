@@ -9,6 +9,8 @@ namespace VideoOS.ACMServer.Wizard.WizardControl
 
         private readonly Action _execute;
         private readonly Func<bool> _canExecute;
+        private readonly Action<object> _executeWithParameter;
+        private readonly Predicate<object> _canExecuteWithParameter;
 
         #endregion
 
@@ -30,6 +32,18 @@ namespace VideoOS.ACMServer.Wizard.WizardControl
             _execute = execute;
             _canExecute = canExecute;
         }
+
+        /// <summary>
+        /// Same as above, for commands that use the command parameter.
+        /// </summary>
+        public RelayCommand(Action<object> execute, Predicate<object> canExecute)
+        {
+            if (execute == null)
+                throw new ArgumentNullException("execute");
+
+            _executeWithParameter = execute;
+            _canExecuteWithParameter = canExecute;
+        }
         #endregion
 
         #region ICommand Members
@@ -37,6 +51,8 @@ namespace VideoOS.ACMServer.Wizard.WizardControl
         [System.Diagnostics.DebuggerStepThrough]
         public bool CanExecute(object parameter)
         {
+            if (_canExecuteWithParameter != null)
+                return _canExecuteWithParameter(parameter);
             return _canExecute == null || _canExecute();
         }
 
@@ -48,19 +64,22 @@ namespace VideoOS.ACMServer.Wizard.WizardControl
         {
             add
             {
-                if (_canExecute != null)
+                if (_canExecute != null || _canExecuteWithParameter != null)
                     CommandManager.RequerySuggested += value;
             }
             remove
             {
-                if (_canExecute != null)
+                if (_canExecute != null || _canExecuteWithParameter != null)
                     CommandManager.RequerySuggested -= value;
             }
         }
 
         public void Execute(object parameter)
         {
-            _execute();
+            if (_executeWithParameter != null)
+                _executeWithParameter(parameter);
+            else
+                _execute();
         }
 
         #endregion

@@ -1,0 +1,130 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+
+using Microsoft.Win32;
+
+using ACMSPluginSettings = Calbevia.ACMServer.MipPlugin.Settings.ACMSPluginSettings;
+using Calbevia.ACMServer.Stub;
+using VideoOS.ACMServer.Wizard.ACMServerModel;
+
+using Xunit;
+
+using Server = VideoOS.ACMServer.Wizard.ACMServerModel.ACMServer;
+
+namespace VideoOS.ACMServer.Wizard.Tests
+{
+    /// <summary>
+    /// The wizard's jobs on the (emulated) registry, temporary folders and the stand-in ACM Server.
+    /// </summary>
+    public class ACMServerTests : IDisposable
+    {
+        private const string REG_KEY_ACMSERVERS = @"SOFTWARE\VideoOS\VideoOSACMServerMipPlugin\ACMServers";
+
+        private static readonly string s_strBinDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+
+        private readonly string m_strRoot = Path.Combine(Path.GetTempPath(), "wizard-test-" + Guid.NewGuid().ToString("N"));
+        private readonly string m_strName = "Wizard Test " + Guid.NewGuid().ToString("N").Substring(0, 8);
+        private string m_strType;
+
+        public void Dispose()
+        {
+            if (m_strType != null)
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(REG_KEY_ACMSERVERS + "\\" + m_strType, false);
+            }
+            if (Directory.Exists(m_strRoot))
+            {
+                Directory.Delete(m_strRoot, true);
+            }
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int nPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return nPort;
+        }
+
+        [Fact]
+        public void AServersDefinitionsAreFetchedAndRememberedInTheRegistry()
+        {
+            int nPort = FreePort();
+            using (var server = new StandInServer(nPort, Path.Combine(s_strBinDir, "Data", "AccessControl.json")))
+            {
+                server.Start();
+
+                var acmServer = Server.FromNetwork("127.0.0.1", nPort, false);
+                Assert.False(acmServer.IsInError, acmServer.ErrorMessage);
+                PluginDefinition definition = Assert.Single(acmServer.Plugins);
+                Assert.Equal("Demo Door Access", definition.Name);
+                Assert.Equal("127.0.0.1", definition.HostName);
+                Assert.Equal($"http://127.0.0.1:{nPort}/", definition.Uri);
+                Assert.Single(definition.Plugins);
+                Assert.False(acmServer.IsInstalledOnDisk);
+
+                m_strType = definition.Type;
+                acmServer.ToRegistry(add: false);
+                var fromRegistry = Server.FromRegistry().Single(s => s.NameOrIP == "127.0.0.1");
+                Assert.Equal(nPort, fromRegistry.Port);
+                Assert.False(fromRegistry.UseSSL);
+                Assert.False(definition.IsInstalledInRegistry);
+
+                // A server read back from the registry gets its definitions from the network again.
+                Assert.True(Server.FromNetwork(ref fromRegistry));
+                Assert.Equal(definition.Id, fromRegistry.Plugins.Single().Id);
+            }
+
+            var unreachable = Server.FromNetwork("127.0.0.1", nPort, false);
+            Assert.True(unreachable.IsInError);
+            Assert.Equal(Properties.Resources.ACMServer_ErrorMessage_CouldNotContactACMServer, unreachable.ErrorMessage);
+            Assert.Empty(unreachable.Plugins);
+        }
+
+        [Fact]
+        public void APluginDefinitionIsInstalledAndUninstalled()
+        {
+            var definition = new PluginDefinition { Id = Guid.NewGuid(), Name = m_strName, HostName = "acm1", Version = "1.0.0.0", Uri = "http://127.0.0.1:1/", Username = "wizard", Password = "s3cret" };
+            m_strType = definition.Type;
+            var acmServer = new Server { NameOrIP = "acm1", Port = 8443, UseSSL = true, Plugins = { definition } };
+            acmServer.ToRegistry(add: false);
+
+            // The wizard ships the plugin files; run from its build folder it takes them from beside it.
+            string strShippedDir = InstallUtils.getMipPluginFilesDir();
+            Directory.CreateDirectory(strShippedDir);
+            File.Copy(typeof(ACMSPluginSettings).Assembly.Location, Path.Combine(strShippedDir, "VideoOS.ACMServer.MipPlugin.dll"), true);
+
+            string strMipPlugins = Path.Combine(m_strRoot, "MIPPlugins");
+            Assert.True(definition.InstallToDisk(strMipPlugins), definition.OperationErrorMessage);
+            Assert.True(definition.IsSuccessfulOperation);
+            Assert.True(File.Exists(Path.Combine(strMipPlugins, m_strType, "VideoOS.ACMServer.MipPlugin.dll")));
+            Assert.True(definition.IsInstalledInRegistry);
+
+            // The MIP plugin's own settings reader gets the definition back, password included.
+            string strSettingsDir = Path.GetDirectoryName(definition.SettingsFilePath);
+            Assert.DoesNotContain("s3cret", File.ReadAllText(definition.SettingsFilePath));
+            Directory.CreateDirectory(Path.Combine(@"C:\ProgramData\VideoOS\ACMServers", Path.GetFileName(s_strBinDir)));
+            var read = (Calbevia.ACMServer.MipPlugin.Settings.PluginDefinition)typeof(ACMSPluginSettings)
+                .GetMethod("ReadJsonConfigSettings", BindingFlags.Static | BindingFlags.NonPublic)
+                .Invoke(null, new object[] { strSettingsDir });
+            Assert.NotNull(read);
+            Assert.Equal(definition.Id, read.Id);
+            Assert.Equal("wizard", read.Username);
+            Assert.Equal("s3cret", read.Password);
+            Assert.Equal(m_strType, read.Type);
+            Assert.Equal("acm1", read.HostName);
+
+            Assert.True(definition.UninstallFromDisk(strMipPlugins), definition.OperationErrorMessage);
+            Assert.False(Directory.Exists(Path.Combine(strMipPlugins, m_strType)));
+            Assert.False(Directory.Exists(strSettingsDir));
+            Assert.False(definition.IsInstalledInRegistry);
+            Assert.False(definition.UninstallFromDisk(strMipPlugins));
+            Directory.Delete(strShippedDir, true);
+        }
+    }
+}
