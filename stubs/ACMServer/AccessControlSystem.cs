@@ -226,8 +226,8 @@ namespace Calbevia.ACMServer.Stub
         }
 
         /// <summary>
-        /// Ends the system's fetches and connection. The system stays, so that a plugin that
-        /// closes it through one client and creates it through another can initialise it again.
+        /// Ends the system's fetches and connection and removes it; the plugin creates it again
+        /// to use it.
         /// </summary>
         public void CloseSystem(Guid systemId)
         {
@@ -239,8 +239,7 @@ namespace Calbevia.ACMServer.Stub
                 {
                     fetch.Cancel();
                 }
-                system.Initialised = false;
-                system.WantsConnection = false;
+                m_systems.Remove(systemId);
             }
         }
 

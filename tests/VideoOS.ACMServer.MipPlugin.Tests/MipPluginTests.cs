@@ -233,7 +233,7 @@ namespace VideoOS.ACMServer.MipPlugin.Tests
                     Assert.Equal(nBefore + 1, hosted.Events.All.Count);
                 }
                 // The system of the profile left behind is closed.
-                Assert.False(m_host.Server.System.GetSystem(mainId).Connected);
+                Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => m_host.Server.System.GetSystem(mainId));
             }
         }
 
