@@ -259,8 +259,6 @@ namespace Calbevia.ACMServer.Stub
                 return new ACMSSystemInfo
                 {
                     Id = system.Id,
-                    PluginId = system.PluginId,
-                    Connected = IsConnected(system),
                     CredentialHolderImageOverrideEnabled = m_data.System.CredentialHolderImageOverrideEnabled,
                     CredentialHolderSearchSupported = m_data.System.CredentialHolderSearchSupported,
                     PersonalizedLoginSupported = m_data.System.PersonalizedLoginSupported
@@ -440,7 +438,7 @@ namespace Calbevia.ACMServer.Stub
                     configuration.RequestStart = dtStart;
                     report(100, null, null, configuration);
                 }
-                catch (Exception ex) when (cancel.IsCancellationRequested)
+                catch (Exception) when (cancel.IsCancellationRequested)
                 {
                     report(0, null, "The configuration fetch was cancelled.", null);
                 }

@@ -58,11 +58,6 @@ namespace Calbevia.ACMServer.Stub
 
         public AccessControlSystem System { get; }
 
-        /// <summary>
-        /// How many tokens the token route has granted.
-        /// </summary>
-        public int TokensGranted { get; private set; }
-
         #endregion
 
         #region Methods
@@ -158,7 +153,7 @@ namespace Calbevia.ACMServer.Stub
                     : HttpStatusCode.InternalServerError;
                 try
                 {
-                    Write(response, status, "application/json", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(ACMSExceptionData.FromException(ex))));
+                    Write(response, status, "application/json", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(ToExceptionData(ex))));
                 }
                 catch (Exception)
                 {
@@ -175,6 +170,20 @@ namespace Calbevia.ACMServer.Stub
                 {
                 }
             }
+        }
+
+        /// <summary>
+        /// The error body for an exception thrown here, with its inner exceptions.
+        /// </summary>
+        private static ACMSExceptionData ToExceptionData(Exception ex)
+        {
+            return ex == null ? null : new ACMSExceptionData
+            {
+                ExceptionType = ex.GetType().FullName,
+                Message = ex.Message,
+                StackTrace = ex.StackTrace,
+                InnerException = ToExceptionData(ex.InnerException)
+            };
         }
 
         private static void Write(HttpListenerResponse response, HttpStatusCode status, string contentType, byte[] bytes)
@@ -343,7 +352,6 @@ namespace Calbevia.ACMServer.Stub
             lock (m_tokens)
             {
                 m_tokens[token] = DateTime.UtcNow.AddSeconds(m_data.TokenLifetime);
-                TokensGranted++;
             }
             return new JObject { ["access_token"] = token, ["token_type"] = "bearer", ["expires_in"] = m_data.TokenLifetime };
         }

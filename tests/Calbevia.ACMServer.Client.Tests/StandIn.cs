@@ -3,11 +3,10 @@ extern alias stub;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using stub::Calbevia.ACMServer.Stub;
+using VideoOS.ACMServer.MipPlugin.Tests;
 
 namespace Calbevia.ACMServer.Client.Tests
 {
@@ -55,6 +54,16 @@ namespace Calbevia.ACMServer.Client.Tests
             return id;
         }
 
+        /// <summary>
+        /// Records what a client event raises, with its sender.
+        /// </summary>
+        public static Recorder<Tuple<object, T>> Record<T>(Action<EventHandler<T>> subscribe)
+        {
+            var recorder = new Recorder<Tuple<object, T>>();
+            subscribe((sender, e) => recorder.Add(Tuple.Create(sender, e)));
+            return recorder;
+        }
+
         public void Dispose()
         {
             foreach (var client in m_clients)
@@ -62,49 +71,6 @@ namespace Calbevia.ACMServer.Client.Tests
                 client.Dispose();
             }
             Server.Dispose();
-        }
-    }
-
-    /// <summary>
-    /// Records what an event raises, with its sender, and waits (10 s at most) for a match.
-    /// </summary>
-    internal sealed class Recorder<T>
-    {
-        private readonly List<Tuple<object, T>> m_items = new List<Tuple<object, T>>();
-
-        public void Add(object sender, T e)
-        {
-            lock (m_items)
-            {
-                m_items.Add(Tuple.Create(sender, e));
-                Monitor.PulseAll(m_items);
-            }
-        }
-
-        public int Count
-        {
-            get { lock (m_items) { return m_items.Count; } }
-        }
-
-        /// <summary>
-        /// The first recorded (sender, args) that matches, or null after the timeout.
-        /// </summary>
-        public Tuple<object, T> WaitFor(Func<T, bool> match, int milliseconds = 10000)
-        {
-            var deadline = DateTime.UtcNow.AddMilliseconds(milliseconds);
-            lock (m_items)
-            {
-                while (true)
-                {
-                    var found = m_items.FirstOrDefault(i => match(i.Item2));
-                    var left = deadline - DateTime.UtcNow;
-                    if (found != null || left <= TimeSpan.Zero)
-                    {
-                        return found;
-                    }
-                    Monitor.Wait(m_items, left);
-                }
-            }
         }
     }
 }

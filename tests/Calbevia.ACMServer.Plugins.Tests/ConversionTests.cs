@@ -69,17 +69,6 @@ namespace Calbevia.ACMServer.Plugins.Tests
         }
 
         [Fact]
-        public void Configuration_SortsElementsAndNeverHoldsNullLists()
-        {
-            var empty = new ACMSConfiguration(DateTime.UtcNow, null) { Units = null };
-
-            Assert.Empty(empty.Units);
-            Assert.Empty(empty.CommandTypes);
-            Assert.Null(empty.Server);
-            Assert.Equal(2, SampleConfiguration().CommandTypes.Count());
-        }
-
-        [Fact]
         public void NullCollections_BecomeEmptyOnThePlatformSide()
         {
             var unit = new ACMSUnit("u", "Unit", null, null, "t", null, null).ToAC();
@@ -132,14 +121,12 @@ namespace Calbevia.ACMServer.Plugins.Tests
         {
             var ok = new ACMSPropertyValidationResult { FirstErrorPropertyKey = "ignored" }.ToAC();
             var error = new ACMSPropertyValidationResult("ConnectionProfileName", "missing").ToAC();
-            var unset = new ACMSPropertyValidationResult { ValidatedOk = false }.ToAC();
 
             Assert.True(ok.ValidatedOk);
             Assert.Null(ok.FirstErrorPropertyKey);
             Assert.False(error.ValidatedOk);
             Assert.Equal("ConnectionProfileName", error.FirstErrorPropertyKey);
             Assert.Equal("missing", error.ErrorText);
-            Assert.False(unset.ValidatedOk);
             Assert.True(new ACPropertyValidationResult().ToACMS().ValidatedOk);
             Assert.Equal("missing", new ACPropertyValidationResult("k", "missing").ToACMS().ErrorText);
         }
@@ -192,22 +179,6 @@ namespace Calbevia.ACMServer.Plugins.Tests
         }
 
         [Fact]
-        public void StatesCommandsAndConnection_Convert()
-        {
-            var state = new ACMSStatesChangedEventArgs(new[] { new ACMSState("door1", new[] { "open" }, "open.ico", null) }).ToAC().ACStates.Single();
-            var command = new ACMSCommandResult(false, "busy").ToAC();
-
-            Assert.Equal("door1", state.OperationableInstanceId);
-            Assert.Empty(state.Properties);
-            Assert.Equal(new[] { "open" }, state.ToACMS().StateTypeIds);
-            Assert.False(command.Executed);
-            Assert.Equal("busy", command.ToACMS().ErrorMessage);
-            Assert.True(new ACMSSystemConnectionStateChangedEventArgs(true).ToAC().Connected);
-            Assert.Equal(ACCategoryInfo.ACTypes.StateType, new ACMSCategoryInfo("c", "Cat", ACMSCategoryInfo.ACMSTypes.StateType).ToAC().ACType);
-            Assert.Equal(ACMSCategoryInfo.ACMSTypes.EventType, ACCategoryInfo.ACTypes.EventType.ToACMS());
-        }
-
-        [Fact]
         public void Alarm_ConvertsWithItsUpdate()
         {
             var alarm = new ACAlarm { ExternalEventId = "e1", StateId = 4, StateName = "In progress" };
@@ -231,17 +202,6 @@ namespace Calbevia.ACMServer.Plugins.Tests
             Assert.True(props.GetPropertyValue<bool>("On"));
             Assert.Equal(0, props.GetPropertyValue<int>("rate"));
             Assert.Null(((IEnumerable<ACMSProperty>)null).GetPropertyValue<string>("Rate"));
-        }
-
-        [Fact]
-        public void ComputeUniqueId_IsStablePerNameAndDiffersBetweenNames()
-        {
-            var id = ACMSPluginDefinition.ComputeUniqueId("System", "DEMO", "MAIN");
-
-            Assert.Equal(id, ACMSPluginDefinition.ComputeUniqueId("System", "DEMO", "MAIN"));
-            Assert.NotEqual(id, ACMSPluginDefinition.ComputeUniqueId("System", "DEMO", "MAIN2"));
-            Assert.NotEqual(id, ACMSPluginDefinition.ComputeUniqueId("System", "DEMOM", "AIN"));
-            Assert.Equal('5', id.ToString()[14]);
         }
     }
 }

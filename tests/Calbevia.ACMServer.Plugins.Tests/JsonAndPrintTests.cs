@@ -130,21 +130,9 @@ namespace Calbevia.ACMServer.Plugins.Tests
             Assert.DoesNotContain("secret", text);
             Assert.DoesNotContain("ErrorMessage", text);
 
-            var progress = new ACMSFetchConfigurationStatusChangedEventArgs { Progress = 40, ProgressMessage = "units", ErrorMessage = "late" }.ToPrint();
+            var progress = new ACMSFetchConfigurationStatusChangedEventArgs { Progress = 40, ProgressMessage = "units" }.ToPrint();
             Assert.Contains("Progress                  : 40", progress);
-            Assert.Contains("ErrorMessage              : late", progress);
             Assert.DoesNotContain("ACConfiguration", progress);
-        }
-
-        [Fact]
-        public void Alarm_Prints()
-        {
-            var text = new ACMSAlarm { ExternalEventId = "e1", StateId = 4, StateName = "In progress", Update = new ACMSAlarmUpdate { Operator = "op", Comment = "seen" } }.ToPrint();
-
-            Assert.Contains("ExternalEventId           : e1", text);
-            Assert.Contains("StateName                 : In progress", text);
-            Assert.Contains("Operator                  : op", text);
-            Assert.DoesNotContain("ACMSAlarmUpdate", new ACMSAlarm().ToPrint());
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 
 using Calbevia.DotNet.Encryption;
 using Calbevia.DotNet.Extensions;
@@ -21,9 +20,6 @@ namespace Calbevia.DotNet.Tests
             Assert.NotEqual("s3cret pa$$", cipher);
             Assert.Equal("s3cret pa$$", OldSymmetricEncryption.Decrypt(cipher, "key"));
             Assert.NotEqual("s3cret pa$$", TryDecrypt(cipher, "other key"));
-
-            var unicode = OldSymmetricEncryption.Encrypt(Encoding.UTF8, "pässwörd", "kéy");
-            Assert.Equal("pässwörd", OldSymmetricEncryption.Decrypt(Encoding.UTF8, unicode, "kéy"));
         }
 
         private static string TryDecrypt(string cipher, string password)

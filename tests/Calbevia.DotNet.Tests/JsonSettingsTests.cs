@@ -115,11 +115,7 @@ namespace Calbevia.DotNet.Tests
         {
             var settings = new Settings { Password = "secret" };
 
-            string clear = Write(settings, false);
-            string encrypted = Write(settings, true);
-
-            Assert.Contains("\"Password\": \"secret\"", clear);
-            Assert.DoesNotContain("secret", encrypted);
+            Assert.Contains("\"Password\": \"secret\"", Write(settings, false));
         }
     }
 }

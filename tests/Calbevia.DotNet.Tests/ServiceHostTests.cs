@@ -22,23 +22,9 @@ namespace Calbevia.DotNet.Tests
         private const string EXPORT_SOURCE = @"
 using Calbevia.DotNet.WindowsServiceHost;
 [WindowsServiceHostInfo(""{0}"")]
-public class {0}Service : IWindowsServiceHostStartable
+public class {0}Service : WindowsServiceHostStartableSkeleton
 {{
-    public IWindowsServiceHost ServiceHost {{ get; set; }}
-    public bool AutoLog => false;
-    public bool CanHandlePowerEvent => false;
-    public bool CanHandleSessionChangeEvent => false;
-    public bool CanPauseAndContinue => false;
-    public bool CanShutdown => false;
-    public bool CanStop => true;
-    public void OnStart(params string[] baseAddresses) {{ }}
-    public void OnStop() {{ }}
-    public void OnContinue() {{ }}
-    public void OnCustomCommand(int command) {{ }}
-    public void OnPause() {{ }}
-    public bool OnPowerEvent(WindowsServiceHostPowerBroadcastStatus powerStatus) => true;
-    public void OnSessionChange(WindowsServiceHostSessionChangeDescription changeDescription) {{ }}
-    public void OnShutdown() {{ }}
+    public {0}Service() : base(null, null) {{ }}
 }}";
 
         /// <summary>
@@ -146,7 +132,6 @@ public static class Program
             var host = new WindowsServicesHost(manager, null);
             var services = host.CreateServices();
 
-            Assert.Equal("All", host.ServiceGroup);
             Assert.Equal(new[] { "First", "Second" }, services.Select(s => s.ServiceName));
             Assert.All(services, s => Assert.True(s.CanStop));
             var second = (IWindowsServiceHostStartable)services[1];
@@ -157,7 +142,6 @@ public static class Program
 
             // -sg:<group>, as the installer writes it into the command line of an installed service.
             var grouped = new WindowsServicesHost(manager, null, "/ServiceStartupMode=Manual", "-sg:grouped");
-            Assert.Equal("grouped", grouped.ServiceGroup);
             Assert.Equal("Second", grouped.CreateServices().Single().ServiceName);
         }
     }

@@ -20,42 +20,12 @@ namespace Calbevia.DotNet.Tests
         /// <summary>
         /// A service without metadata, exported only by the manager's convention.
         /// </summary>
-        public class PlainService : IWindowsServiceHostStartable
+        public class PlainService : WindowsServiceHostStartableSkeleton
         {
-            public IWindowsServiceHost ServiceHost { get; set; }
-            public bool AutoLog => false;
-            public bool CanHandlePowerEvent => false;
-            public bool CanHandleSessionChangeEvent => false;
-            public bool CanPauseAndContinue => false;
-            public bool CanShutdown => false;
-            public bool CanStop => true;
-            public void OnStart(params string[] baseAddresses) { }
-            public void OnStop() { }
-            public void OnContinue() { }
-            public void OnCustomCommand(int command) { }
-            public void OnPause() { }
-            public bool OnPowerEvent(WindowsServiceHostPowerBroadcastStatus powerStatus) => true;
-            public void OnSessionChange(WindowsServiceHostSessionChangeDescription changeDescription) { }
-            public void OnShutdown() { }
-        }
-
-        [Fact]
-        public void AddServiceFactory_CreatesServicesRunningTheGivenActions()
-        {
-            string[] started = null;
-            var nStopped = 0;
-            var manager = new WindowsServicesManager().AddServiceFactory("Manual", a => started = a, () => nStopped++);
-
-            var factory = manager.ServiceFactories.Single();
-            Assert.Equal("Manual", factory.Metadata.ServiceName);
-            using (var export = factory.CreateExport())
+            public PlainService()
+                : base(null, null)
             {
-                Assert.True(export.Value.CanStop);
-                export.Value.OnStart("http://localhost:8000/");
-                export.Value.OnStop();
             }
-            Assert.Equal(new[] { "http://localhost:8000/" }, started);
-            Assert.Equal(1, nStopped);
         }
 
         [Fact]

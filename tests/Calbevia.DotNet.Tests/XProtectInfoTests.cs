@@ -65,13 +65,10 @@ namespace Calbevia.DotNet.Tests
         }
 
         [Fact]
-        public void GetServiceAssemblyPath_StripsQuotesAndArguments()
+        public void GetServiceAssemblyPath_StripsUnquotedArguments_NullWhenUnknown()
         {
             SetImagePath(SERVICE_NAME, "/opt/event/server.exe -k netsvcs");
             Assert.Equal("/opt/event/server.exe", ServiceProcessHelpers.GetServiceAssemblyPath(SERVICE_NAME));
-
-            SetImagePath(SERVICE_NAME, "\"/opt/my event/server.exe\" -k");
-            Assert.Equal("/opt/my event/server.exe", ServiceProcessHelpers.GetServiceAssemblyPath(SERVICE_NAME));
 
             Assert.Null(ServiceProcessHelpers.GetServiceAssemblyPath("CalbeviaNoSuchService"));
             Assert.Null(ServiceProcessHelpers.GetServiceAssemblyPath(""));
@@ -114,7 +111,6 @@ namespace Calbevia.DotNet.Tests
             Assert.Equal(AssemblyBitness.x86, OsInfo.GetAssemblyBitness(WriteNativeImage("x86.exe", 0x10b)));
 
             Assert.Equal(AssemblyBitness.NotFound, OsInfo.GetAssemblyBitness(Path.Combine(m_strDir, "missing.dll")));
-            Assert.Equal(AssemblyBitness.NotFound, OsInfo.GetAssemblyBitness(null));
             var strText = Path.Combine(m_strDir, "text.dll");
             File.WriteAllText(strText, "not an image");
             Assert.Equal(AssemblyBitness.NotFound, OsInfo.GetAssemblyBitness(strText));

@@ -154,7 +154,6 @@ namespace VideoOS.ACMServer.MipPlugin.Tests
                 var found = hosted.System.CredentialHolderManager.SearchCredentialHolders("Al", 10);
                 Assert.Equal(new[] { "ch-1", "ch-3" }, found.SearchResults.Select(r => r.Id).OrderBy(i => i));
                 Assert.False(found.PartialResult);
-                Assert.True(hosted.System.CredentialHolderManager.SearchCredentialHolders("Al", 1).PartialResult);
             }
         }
 

@@ -28,6 +28,8 @@ namespace VideoOS.ACMServer.Wizard.Tests
 
         private readonly string m_strRoot = Path.Combine(Path.GetTempPath(), "wizard-test-" + Guid.NewGuid().ToString("N"));
         private readonly string m_strName = "Wizard Test " + Guid.NewGuid().ToString("N").Substring(0, 8);
+        // The wizard ships the plugin files; run from its build folder it takes them from beside it.
+        private readonly string m_strShippedDir = InstallUtils.getMipPluginFilesDir();
         private string m_strType;
 
         public void Dispose()
@@ -35,10 +37,18 @@ namespace VideoOS.ACMServer.Wizard.Tests
             if (m_strType != null)
             {
                 Registry.LocalMachine.DeleteSubKeyTree(REG_KEY_ACMSERVERS + "\\" + m_strType, false);
+                string strSettings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VideoOS\\ACMServers", m_strType);
+                if (Directory.Exists(strSettings))
+                {
+                    Directory.Delete(strSettings, true);
+                }
             }
-            if (Directory.Exists(m_strRoot))
+            foreach (string strDir in new[] { m_strRoot, m_strShippedDir })
             {
-                Directory.Delete(m_strRoot, true);
+                if (Directory.Exists(strDir))
+                {
+                    Directory.Delete(strDir, true);
+                }
             }
         }
 
@@ -94,10 +104,8 @@ namespace VideoOS.ACMServer.Wizard.Tests
             var acmServer = new Server { NameOrIP = "acm1", Port = 8443, UseSSL = true, Plugins = { definition } };
             acmServer.ToRegistry(add: false);
 
-            // The wizard ships the plugin files; run from its build folder it takes them from beside it.
-            string strShippedDir = InstallUtils.getMipPluginFilesDir();
-            Directory.CreateDirectory(strShippedDir);
-            File.Copy(typeof(ACMSPluginSettings).Assembly.Location, Path.Combine(strShippedDir, "VideoOS.ACMServer.MipPlugin.dll"), true);
+            Directory.CreateDirectory(m_strShippedDir);
+            File.Copy(typeof(ACMSPluginSettings).Assembly.Location, Path.Combine(m_strShippedDir, "VideoOS.ACMServer.MipPlugin.dll"), true);
 
             string strMipPlugins = Path.Combine(m_strRoot, "MIPPlugins");
             Assert.True(definition.InstallToDisk(strMipPlugins), definition.OperationErrorMessage);
@@ -124,7 +132,24 @@ namespace VideoOS.ACMServer.Wizard.Tests
             Assert.False(Directory.Exists(strSettingsDir));
             Assert.False(definition.IsInstalledInRegistry);
             Assert.False(definition.UninstallFromDisk(strMipPlugins));
-            Directory.Delete(strShippedDir, true);
+        }
+
+        [Fact]
+        public void AnInstallWhosePluginDllCannotBeRenamedFails()
+        {
+            var definition = new PluginDefinition { Name = m_strName, HostName = "acm1" };
+            m_strType = definition.Type;
+            definition.ToRegistry();
+
+            // Another type's dll takes the plugin's name, and the shipped files hold no dll to rename.
+            string strMipPlugins = Path.Combine(m_strRoot, "MIPPlugins");
+            Directory.CreateDirectory(Path.Combine(strMipPlugins, "OtherType"));
+            File.WriteAllText(Path.Combine(strMipPlugins, "OtherType", "VideoOS.ACMServer.MipPlugin.dll"), "");
+            Directory.CreateDirectory(m_strShippedDir);
+
+            Assert.False(definition.InstallToDisk(strMipPlugins));
+            Assert.False(definition.IsSuccessfulOperation);
+            Assert.False(definition.IsInstalledInRegistry);
         }
     }
 }

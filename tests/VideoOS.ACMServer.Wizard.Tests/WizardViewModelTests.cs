@@ -13,8 +13,7 @@ namespace VideoOS.ACMServer.Wizard.Tests
         public class Journey : IWizardBusinessObject
         {
             public List<string> Finished { get; } = new List<string>();
-            public bool Cancelled { get; private set; }
-            public void Cancel() { Cancelled = true; }
+            public void Cancel() { }
             public void Dispose() { }
         }
 
@@ -38,6 +37,7 @@ namespace VideoOS.ACMServer.Wizard.Tests
 
         private readonly WizardViewModel<Journey> m_wizard = new WizardViewModel<Journey>();
         private readonly Step m_a, m_b, m_c, m_d;
+        private readonly List<CompleteStep<Journey>> m_steps;
 
         public WizardViewModelTests()
         {
@@ -45,13 +45,14 @@ namespace VideoOS.ACMServer.Wizard.Tests
             m_b = new Step(m_wizard.BusinessObject, "B");
             m_c = new Step(m_wizard.BusinessObject, "C");
             m_d = new Step(m_wizard.BusinessObject, "D");
-            m_wizard.ProvideSteps(new List<CompleteStep<Journey>>
+            m_steps = new List<CompleteStep<Journey>>
             {
                 new CompleteStep<Journey> { ViewModel = m_a, ViewType = typeof(ViewA), Visited = true },
                 new CompleteStep<Journey> { ViewModel = m_b, ViewType = typeof(ViewB) },
                 new CompleteStep<Journey> { ViewModel = m_c, ViewType = typeof(ViewC) },
                 new CompleteStep<Journey> { ViewModel = m_d, ViewType = typeof(ViewD) },
-            });
+            };
+            m_wizard.ProvideSteps(m_steps);
         }
 
         private string Current => m_wizard.CurrentStep.ViewModel.DisplayName;
@@ -64,8 +65,8 @@ namespace VideoOS.ACMServer.Wizard.Tests
 
             m_wizard.MoveNextCommand.Execute(null);
             Assert.Equal("B", Current);
-            Assert.True(m_wizard.Steps[1].Visited);
-            Assert.False(m_wizard.Steps[2].Visited);
+            Assert.True(m_steps[1].Visited);
+            Assert.False(m_steps[2].Visited);
 
             // A step that is not valid, or asks to stay, keeps the wizard where it is.
             m_b.Valid = false;
@@ -93,9 +94,6 @@ namespace VideoOS.ACMServer.Wizard.Tests
             m_c.Next = () => new RouteModifier { JumpToPriorStepViewType = typeof(ViewA) };
             m_wizard.MoveNext();
             Assert.Equal("A", Current);
-
-            m_wizard.Cancel();
-            Assert.True(m_wizard.BusinessObject.Cancelled);
         }
 
         [Fact]

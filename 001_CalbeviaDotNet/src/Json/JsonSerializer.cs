@@ -34,7 +34,7 @@ namespace Calbevia.DotNet.Json
         {
             var oSettings = new Newtonsoft.Json.JsonSerializerSettings( )
             {
-                ContractResolver = JsonSettingsContractResolver.Get( settings.UseEncryptionAttribute, settings.SerializeComments )
+                ContractResolver = new JsonSettingsContractResolver( settings.UseEncryptionAttribute, settings.SerializeComments )
             };
 
             return ( new JsonSerializer( Newtonsoft.Json.JsonSerializer.Create( oSettings ) ) );

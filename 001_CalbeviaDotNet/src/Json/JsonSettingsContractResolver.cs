@@ -32,18 +32,6 @@ namespace Calbevia.DotNet.Json
 
         #region Fields
 
-        /// <summary>
-        /// One resolver per combination of the settings, indexed by encryption + 2 * comments, so
-        /// that the contracts are built once per type.
-        /// </summary>
-        private static readonly JsonSettingsContractResolver[] s_aoResolvers =
-        {
-            new JsonSettingsContractResolver( false, false ),
-            new JsonSettingsContractResolver( true, false ),
-            new JsonSettingsContractResolver( false, true ),
-            new JsonSettingsContractResolver( true, true )
-        };
-
         private static readonly JsonConverter s_oEncryptConverter = new EncryptConverter( );
 
         private readonly bool m_fUseEncryption;
@@ -53,7 +41,7 @@ namespace Calbevia.DotNet.Json
 
         #region Constructors
 
-        private JsonSettingsContractResolver( bool fUseEncryption, bool fSerializeComments )
+        public JsonSettingsContractResolver( bool fUseEncryption, bool fSerializeComments )
         {
             m_fUseEncryption = fUseEncryption;
             m_fSerializeComments = fSerializeComments;
@@ -62,14 +50,6 @@ namespace Calbevia.DotNet.Json
         #endregion
 
         #region Methods
-
-        /// <summary>
-        /// Gets the shared resolver for the given settings.
-        /// </summary>
-        public static JsonSettingsContractResolver Get( bool fUseEncryption, bool fSerializeComments )
-        {
-            return ( s_aoResolvers[ ( fUseEncryption ? 1 : 0 ) + ( fSerializeComments ? 2 : 0 ) ] );
-        }
 
         protected override JsonProperty CreateProperty( MemberInfo member, MemberSerialization memberSerialization )
         {

@@ -25,8 +25,7 @@ namespace Calbevia.DotNet.Logging
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static ILog GetCurrentClassLogger()
         {
-            Type callerType = new StackFrame(1, false).GetMethod()?.DeclaringType;
-            return callerType != null ? GetLogger(callerType) : new NLogLogger(NLog.LogManager.GetLogger(string.Empty));
+            return GetLogger(new StackFrame(1, false).GetMethod().DeclaringType);
         }
     }
 }

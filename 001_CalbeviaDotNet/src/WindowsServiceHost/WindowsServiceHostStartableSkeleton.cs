@@ -3,14 +3,15 @@ namespace Calbevia.DotNet.WindowsServiceHost
   using System;
 
   /// <summary>
-  /// A hostable service made of a start and a stop action, for services added without discovery.
+  /// A hostable service made of a start and a stop action, for services added without discovery;
+  /// an exported service may derive from it and give its own actions.
   /// </summary>
   public class WindowsServiceHostStartableSkeleton : IWindowsServiceHostStartable
   {
     private readonly Action<string[]> m_fnStart;
     private readonly Action m_fnStop;
 
-    private WindowsServiceHostStartableSkeleton(Action<string[]> fnStart, Action fnStop)
+    protected WindowsServiceHostStartableSkeleton(Action<string[]> fnStart, Action fnStop)
     {
       m_fnStart = fnStart;
       m_fnStop = fnStop;

@@ -28,7 +28,13 @@ namespace Calbevia.DotNet.WindowsServiceHost
     private static ILog s_oLogger = LogManager.GetLogger(typeof(WindowsServicesHost));
 
     private readonly WindowsServicesManager m_oServicesManager;
+    private readonly IEnumerable<String> m_astrBaseAddresses;
     private readonly String[] m_astrInstallerArguments;
+
+    /// <summary>
+    /// The service group hosted by this process, "All" when no <c>-sg:</c> switch was given.
+    /// </summary>
+    private readonly String m_strServiceGroup;
 
     private static ILog Logger
     {
@@ -47,19 +53,12 @@ namespace Calbevia.DotNet.WindowsServiceHost
     public WindowsServicesHost(WindowsServicesManager oServicesManager, IEnumerable<String> astrBaseAddresses, params String[] astrArguments)
     {
       m_oServicesManager = oServicesManager;
-      BaseAddresses = astrBaseAddresses ?? Enumerable.Empty<String>();
+      m_astrBaseAddresses = astrBaseAddresses;
 
       String strGroupSwitch = astrArguments.LastOrDefault(s => s.StartsWith(SERVICE_GROUP_SWITCH, StringComparison.OrdinalIgnoreCase));
-      ServiceGroup = strGroupSwitch != null ? strGroupSwitch.Substring(SERVICE_GROUP_SWITCH.Length) : ALL_SERVICE_GROUPS;
+      m_strServiceGroup = strGroupSwitch != null ? strGroupSwitch.Substring(SERVICE_GROUP_SWITCH.Length) : ALL_SERVICE_GROUPS;
       m_astrInstallerArguments = astrArguments.Where(s => s != strGroupSwitch).ToArray();
     }
-
-    /// <summary>
-    /// The service group hosted by this process, "All" when no <c>-sg:</c> switch was given.
-    /// </summary>
-    public String ServiceGroup { get; private set; }
-
-    public IEnumerable<String> BaseAddresses { get; private set; }
 
     /// <summary>
     /// Creates one Windows service per service factory of the hosted group, named after the factory's metadata.
@@ -67,8 +66,8 @@ namespace Calbevia.DotNet.WindowsServiceHost
     public ServiceBase[] CreateServices()
     {
       return m_oServicesManager.ServiceFactories
-        .Where(f => String.Compare(ServiceGroup, ALL_SERVICE_GROUPS, true) == 0 ||
-          (f.Metadata.ServiceGroups != null && f.Metadata.ServiceGroups.Contains(ServiceGroup, StringComparer.OrdinalIgnoreCase)))
+        .Where(f => String.Compare(m_strServiceGroup, ALL_SERVICE_GROUPS, true) == 0 ||
+          (f.Metadata.ServiceGroups != null && f.Metadata.ServiceGroups.Contains(m_strServiceGroup, StringComparer.OrdinalIgnoreCase)))
         .Select(f => (ServiceBase)new WindowsServiceHostServiceBase(f, this))
         .ToArray();
     }
@@ -79,7 +78,7 @@ namespace Calbevia.DotNet.WindowsServiceHost
     public void Run()
     {
       ServiceBase[] aServices = CreateServices();
-      Logger.Info("Running {0} service(s) of group {1}: {2}", aServices.Length, ServiceGroup, String.Join(", ", aServices.Select(s => s.ServiceName)));
+      Logger.Info("Running {0} service(s) of group {1}: {2}", aServices.Length, m_strServiceGroup, String.Join(", ", aServices.Select(s => s.ServiceName)));
       ServiceBase.Run(aServices);
     }
 
@@ -103,9 +102,9 @@ namespace Calbevia.DotNet.WindowsServiceHost
     {
       using (TransactedInstaller oInstaller = new TransactedInstaller())
       {
-        oInstaller.Installers.Add(new WindowsServicesInstaller(BaseAddresses, CreateServices().Cast<IWindowsServiceHostInfo>(), ServiceGroup));
+        oInstaller.Installers.Add(new WindowsServicesInstaller(m_astrBaseAddresses, CreateServices().Cast<IWindowsServiceHostInfo>(), m_strServiceGroup));
         // The installed services start this executable; the installer adds the -sg switch to it.
-        String strAssemblyPath = String.Format("/AssemblyPath={0}", (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location);
+        String strAssemblyPath = String.Format("/AssemblyPath={0}", Assembly.GetEntryAssembly().Location);
         oInstaller.Context = new InstallContext(null, m_astrInstallerArguments.Concat(new[] { strAssemblyPath }).ToArray());
         fnRun(oInstaller);
       }

@@ -22,10 +22,6 @@ namespace Calbevia.ACMServer.Client
     {
         public Guid Id { get; set; }
 
-        public Guid PluginId { get; set; }
-
-        public bool Connected { get; set; }
-
         public bool CredentialHolderImageOverrideEnabled { get; set; }
 
         public bool CredentialHolderSearchSupported { get; set; }

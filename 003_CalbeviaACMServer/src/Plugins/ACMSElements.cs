@@ -23,15 +23,15 @@ namespace Calbevia.ACMServer.Plugins
     }
 
     /// <summary>
-    /// The type of the access control server: its category ids and the state, command and event
-    /// types it has.
+    /// The type of an operationable instance (the server or a unit): its category ids and the
+    /// state, command and event types it has.
     /// </summary>
     [DataContract]
-    public class ACMSServerType : ACMSElement
+    public abstract class ACMSOperationableType : ACMSElement
     {
-        public ACMSServerType() { }
+        public ACMSOperationableType() { }
 
-        public ACMSServerType(string id, string name, string iconKey, IEnumerable<ACMSProperty> properties, IEnumerable<string> categories,
+        public ACMSOperationableType(string id, string name, string iconKey, IEnumerable<ACMSProperty> properties, IEnumerable<string> categories,
             IEnumerable<string> stateTypeIds, IEnumerable<string> commandTypeIds, IEnumerable<string> eventTypeIds)
             : base(id, name, iconKey, properties)
         {
@@ -55,35 +55,33 @@ namespace Calbevia.ACMServer.Plugins
     }
 
     /// <summary>
-    /// The type of a unit (door, reader, input...): its category ids and the state, command and
-    /// event types it has.
+    /// The type of the access control server.
     /// </summary>
     [DataContract]
-    public class ACMSUnitType : ACMSElement
+    public class ACMSServerType : ACMSOperationableType
+    {
+        public ACMSServerType() { }
+
+        public ACMSServerType(string id, string name, string iconKey, IEnumerable<ACMSProperty> properties, IEnumerable<string> categories,
+            IEnumerable<string> stateTypeIds, IEnumerable<string> commandTypeIds, IEnumerable<string> eventTypeIds)
+            : base(id, name, iconKey, properties, categories, stateTypeIds, commandTypeIds, eventTypeIds)
+        {
+        }
+    }
+
+    /// <summary>
+    /// The type of a unit (door, reader, input...).
+    /// </summary>
+    [DataContract]
+    public class ACMSUnitType : ACMSOperationableType
     {
         public ACMSUnitType() { }
 
         public ACMSUnitType(string id, string name, string iconKey, IEnumerable<ACMSProperty> properties, IEnumerable<string> categories,
             IEnumerable<string> stateTypeIds, IEnumerable<string> commandTypeIds, IEnumerable<string> eventTypeIds)
-            : base(id, name, iconKey, properties)
+            : base(id, name, iconKey, properties, categories, stateTypeIds, commandTypeIds, eventTypeIds)
         {
-            Categories = categories;
-            StateTypeIds = stateTypeIds;
-            CommandTypeIds = commandTypeIds;
-            EventTypeIds = eventTypeIds;
         }
-
-        [DataMember]
-        public IEnumerable<string> Categories { get; set; }
-
-        [DataMember]
-        public IEnumerable<string> StateTypeIds { get; set; }
-
-        [DataMember]
-        public IEnumerable<string> CommandTypeIds { get; set; }
-
-        [DataMember]
-        public IEnumerable<string> EventTypeIds { get; set; }
     }
 
     /// <summary>

@@ -5,7 +5,7 @@ namespace Calbevia.ACMServer.Plugins
 {
     /// <summary>
     /// Extension methods that turn ACMS notifications into aligned multi-line text for logs, in the
-    /// layout of ACPrintExtensions. A configuration is printed as its platform conversion.
+    /// layout of ACPrintExtensions. A fetch status is printed as its platform conversion.
     /// </summary>
     public static class ACMSPrintExtensions
     {
@@ -19,23 +19,11 @@ namespace Calbevia.ACMServer.Plugins
                 sb.AppendLine($"                        UserName                  : {personalized.UserName}");
                 sb.AppendLine($"                        ConfigVersion             : {personalized.ConfigVersion}");
             }
-            if (!string.IsNullOrWhiteSpace(ifo.ProgressMessage))
-            {
-                sb.AppendLine(new string(Enumerable.Repeat('-', 79).ToArray()));
-                sb.AppendLine($"                        Progress                  : {ifo.Progress}");
-                sb.AppendLine($"                        ProgressMessage           : {ifo.ProgressMessage}");
-            }
-            if (!string.IsNullOrWhiteSpace(ifo.ErrorMessage))
-            {
-                sb.AppendLine(new string(Enumerable.Repeat('-', 79).ToArray()));
-                sb.AppendLine($"                        ErrorMessage              : {ifo.ErrorMessage}");
-            }
             if (ifo.Configuration != null)
             {
-                sb.AppendLine(new string(Enumerable.Repeat('-', 79).ToArray()));
-                sb.AppendLine($"ACMSConfiguration       RequestStart              : {ifo.Configuration.RequestStart}");
-                sb.Append(ifo.Configuration.ToAC().ToPrint());
+                sb.AppendLine($"                        RequestStart              : {ifo.Configuration.RequestStart}");
             }
+            sb.Append(ifo.ToAC()?.ToPrint());
             return sb.ToString();
         }
         public static string ToPrint(this ACMSAlarm ifo)

@@ -10,62 +10,18 @@ namespace Calbevia.DotNet.ServiceHostExample
   /// ServiceHostExample.log beside this assembly.
   /// </summary>
   [WindowsServiceHostInfo("CalbeviaExampleService", ServiceDisplayName = "Calbevia example service", ServiceGroups = new[] { "Example" })]
-  public class ExampleService : IWindowsServiceHostStartable
+  public class ExampleService : WindowsServiceHostStartableSkeleton
   {
-    public IWindowsServiceHost ServiceHost { get; set; }
-
-    public bool AutoLog { get; }
-
-    public bool CanHandlePowerEvent { get; }
-
-    public bool CanHandleSessionChangeEvent { get; }
-
-    public bool CanPauseAndContinue { get; }
-
-    public bool CanShutdown { get; }
-
-    public bool CanStop { get; } = true;
-
-    public void OnStart(params string[] baseAddresses)
-    {
-      WriteLine("OnStart: started, hosted by " + ServiceHost?.GetType().Name);
-    }
-
-    public void OnStop()
-    {
-      WriteLine("OnStop: stopped");
-    }
-
-    public void OnContinue()
+    public ExampleService()
+      : base(astrBaseAddresses => WriteLine("OnStart: started"), () => WriteLine("OnStop: stopped"))
     {
     }
 
-    public void OnCustomCommand(int command)
-    {
-    }
-
-    public void OnPause()
-    {
-    }
-
-    public bool OnPowerEvent(WindowsServiceHostPowerBroadcastStatus powerStatus)
-    {
-      return true;
-    }
-
-    public void OnSessionChange(WindowsServiceHostSessionChangeDescription changeDescription)
-    {
-    }
-
-    public void OnShutdown()
-    {
-    }
-
-    private void WriteLine(string strText)
+    private static void WriteLine(string strText)
     {
       string strLine = String.Format("{0:yyyy-MM-dd HH:mm:ss} CalbeviaExampleService {1}", DateTime.Now, strText);
       Console.WriteLine(strLine);
-      File.AppendAllText(Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), "ServiceHostExample.log"), strLine + Environment.NewLine);
+      File.AppendAllText(Path.Combine(Path.GetDirectoryName(typeof(ExampleService).Assembly.Location), "ServiceHostExample.log"), strLine + Environment.NewLine);
     }
   }
 }

@@ -31,8 +31,7 @@ namespace Calbevia.DotNet.Json.Linq
         {
             get
             {
-                var oValue = m_oProperty.Value;
-                return ( oValue is Newtonsoft.Json.Linq.JObject oObject ? new JObject( oObject ) : new JToken( oValue ) );
+                return ( new JToken( m_oProperty.Value ) );
             }
         }
 

@@ -44,20 +44,6 @@ namespace Calbevia.ACMServer.MipPlugin.Helpers
             return ex;
         }
 
-        /// <summary>
-        /// Builds the error body for an exception thrown on the server.
-        /// </summary>
-        public static ACMSExceptionData FromException(Exception ex)
-        {
-            return ex == null ? null : new ACMSExceptionData
-            {
-                ExceptionType = ex.GetType().FullName,
-                Message = ex.Message,
-                StackTrace = ex.StackTrace,
-                InnerException = FromException(ex.InnerException)
-            };
-        }
-
         #endregion
     }
 }

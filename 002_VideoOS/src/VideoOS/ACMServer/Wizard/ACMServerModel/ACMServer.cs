@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading.Tasks;
 
 using Microsoft.Win32;
 
@@ -41,20 +42,15 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
         #region Private Data
 
         private List<PluginDefinition> m_lstPlugins = new List<PluginDefinition>();
-        private bool m_fIsInError = false;
-        private string m_strErrorMessage = string.Empty;
 
         #endregion
 
         #region Properties
 
-        [Newtonsoft.Json.JsonIgnore]
         public string NameOrIP { get; set; }
 
-        [Newtonsoft.Json.JsonIgnore]
         public int Port { get; set; }
 
-        [Newtonsoft.Json.JsonIgnore]
         public bool UseSSL { get; set; }
 
         /// <summary>
@@ -74,13 +70,11 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
         /// <summary>
         /// The type of the server's plugin definitions.
         /// </summary>
-        [Newtonsoft.Json.JsonIgnore]
         public string Type
         {
             get { return Plugins.Select(p => p.Type).FirstOrDefault(t => !string.IsNullOrWhiteSpace(t)); }
         }
 
-        [Newtonsoft.Json.JsonIgnore]
         public string DisplayName
         {
             get { return $"{NameOrIP}:{Port}"; }
@@ -90,7 +84,6 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
         /// The server's check-box: ticked, its plugin definitions are to be installed; cleared,
         /// uninstalled.
         /// </summary>
-        [Newtonsoft.Json.JsonIgnore]
         public bool IsInstalledOnDisk
         {
             get { return Plugins.Count > 0 && Plugins.All(p => p.IsInstalledOnDisk); }
@@ -104,19 +97,9 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
             }
         }
 
-        [Newtonsoft.Json.JsonIgnore]
-        public bool IsInError
-        {
-            get { return m_fIsInError; }
-            set { m_fIsInError = value; FirePropertyChanged(nameof(IsInError)); }
-        }
+        public bool IsInError { get; set; }
 
-        [Newtonsoft.Json.JsonIgnore]
-        public string ErrorMessage
-        {
-            get { return m_strErrorMessage; }
-            set { m_strErrorMessage = value; FirePropertyChanged(nameof(ErrorMessage)); }
-        }
+        public string ErrorMessage { get; set; } = string.Empty;
 
         #endregion
 
@@ -132,7 +115,9 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
             try
             {
                 var fetch = new ACMSConfigFetch($"{(useSsl ? "https" : "http")}://{nameOrIp}:{port}/");
-                acmServer = fetch.GetConfigurations().Result;
+                // Run on the thread pool: the fetch's awaits would otherwise wait for the UI
+                // thread that this call blocks.
+                acmServer = Task.Run(() => fetch.GetConfigurations()).Result;
             }
             catch (Exception ex)
             {

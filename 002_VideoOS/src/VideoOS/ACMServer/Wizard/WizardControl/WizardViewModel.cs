@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Input;
@@ -15,7 +14,7 @@ namespace VideoOS.ACMServer.Wizard.WizardControl
     {
         #region Fields
 
-        private ReadOnlyCollection<CompleteStep<T>> m_steps = new ReadOnlyCollection<CompleteStep<T>>(new List<CompleteStep<T>>());
+        private List<CompleteStep<T>> m_steps = new List<CompleteStep<T>>();
         private CompleteStep<T> m_currentStep;
         private bool m_fExecutingFinalAction;
         private ICommand m_cmdMoveNext;
@@ -33,11 +32,6 @@ namespace VideoOS.ACMServer.Wizard.WizardControl
         #region Properties
 
         public T BusinessObject { get; private set; }
-
-        public ReadOnlyCollection<CompleteStep<T>> Steps
-        {
-            get { return m_steps; }
-        }
 
         public CompleteStep<T> CurrentStep
         {
@@ -110,7 +104,7 @@ namespace VideoOS.ACMServer.Wizard.WizardControl
         /// </summary>
         public void ProvideSteps(List<CompleteStep<T>> steps)
         {
-            m_steps = new ReadOnlyCollection<CompleteStep<T>>(steps);
+            m_steps = steps;
             CurrentStep = m_steps.FirstOrDefault();
         }
 
