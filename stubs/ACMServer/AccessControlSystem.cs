@@ -28,7 +28,6 @@ namespace Calbevia.ACMServer.Stub
         {
             public Guid Id;
             public Guid PluginId;
-            public bool Initialised;
             public bool WantsConnection;
             public ACMSConfiguration InitConfiguration;
             public ACMSConfiguration AppliedConfiguration;
@@ -220,7 +219,6 @@ namespace Calbevia.ACMServer.Stub
             lock (m_lock)
             {
                 var system = FindSystem(systemId);
-                system.Initialised = true;
                 system.InitConfiguration = configuration;
             }
         }
