@@ -49,9 +49,9 @@ public static class Program
         /// <summary>
         /// Compiles the source into the file, against the library and System.Composition in <paramref name="libFolder"/>.
         /// </summary>
-        private static void Compile(string source, string file, string libFolder, string keyFile = null)
+        internal static void Compile(string source, string file, string libFolder, string keyFile = null)
         {
-            var references = Directory.GetFiles(libFolder, "*.dll").Where(f => !Path.GetFileName(f).StartsWith("NLog")).Concat(new[] { "System.Core.dll" }).ToArray();
+            var references = Directory.GetFiles(libFolder, "*.dll").Where(f => !Path.GetFileName(f).StartsWith("NLog")).Concat(new[] { "System.dll", "System.Core.dll" }).ToArray();
             var parameters = new CompilerParameters(references, file) { GenerateExecutable = file.EndsWith(".exe") };
             if (keyFile != null)
             {

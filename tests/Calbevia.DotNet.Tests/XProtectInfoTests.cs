@@ -60,7 +60,10 @@ namespace Calbevia.DotNet.Tests
             Assert.True(XProtectInfo.xprotectIsLessThan2019R1());
             Assert.False(XProtectInfo.xprotectIsLessThan2016R3());
             Assert.False(XProtectInfo.xprotectIsLessThan2016R1());
-            Assert.Equal(@"C:\Program Files\Calbevia\MIPPlugins", XProtectInfo.MIPPluginFolder);
+            // MIPPluginFolder takes the ImagePath as the registry expands it, and Mono's expansion drops the
+            // separator after a variable, so here the path is written out: the plugins go beside "Event Server".
+            SetImagePath(SERVICE_NAME, "\"" + Path.Combine(strServerDir, "VideoOS.Event.Server.exe") + "\"");
+            Assert.Equal(Path.Combine(m_strDir, "MIPPlugins"), XProtectInfo.MIPPluginFolder);
             Assert.Equal(Path.Combine(m_strDir, "ACM"), XProtectInfo.AcmServerFolder);
         }
 

@@ -337,9 +337,11 @@ namespace Calbevia.DotNet.CLI
         /// </summary>
         public void Run()
         {
-            // The key sets are fixed here, before the default header and footer are added below.
-            // Because of that, TotalPages at this point counts without those defaults, and adding
-            // them later changes the per-page size used by DisplayMenu.
+            // The default header and footer are added before the key sets are fixed, so TotalPages
+            // counts them and every entry lands on a page that the paging keys reach.
+            CheckForHeaders();
+            CheckForFooters();
+
             ConsoleKey[] vQuitKeys = GetQuitKeys();
             ConsoleKey[] vNextPageKeys = GetNextPageKeys();
             ConsoleKey[] vPrevPageKeys = GetPrevPageKeys();
@@ -347,12 +349,10 @@ namespace Calbevia.DotNet.CLI
             // after a quit key is read, and the quit entry has no callback.
             ConsoleKey key = ConsoleKey.NoName;
 
-            CheckForHeaders();
-            CheckForFooters();
-
+            // The menu is drawn once here, then again only after a page change or a user action.
+            DisplayMenu(CurrentPage);
             while (!vQuitKeys.Contains(key))
             {
-                DisplayMenu(CurrentPage);
                 // The loop polls for a key instead of blocking on ReadKey. It sleeps between polls
                 // so it does not spin the CPU while idle.
                 if (Console.KeyAvailable)
@@ -385,6 +385,7 @@ namespace Calbevia.DotNet.CLI
                             // A callback may be null, in which case pressing its key does nothing.
                             // The callback receives the pressed key and the entry's text.
                             t.Item4?.Invoke(key, t.Item2);
+                            DisplayMenu(CurrentPage);
                         }
                     }
                 }

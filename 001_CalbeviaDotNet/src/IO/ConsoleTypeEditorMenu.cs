@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -227,7 +228,7 @@ namespace Calbevia.DotNet.IO
                     bool isRetVal = false;
                     try
                     {
-                        var val = conv.ConvertFromString(s);
+                        var val = propType == typeof(IPAddress) ? IPAddress.Parse(s) : conv.ConvertFromString(s);
                         isRetVal = fnPropSetter(val);
                             
                     }
@@ -560,6 +561,7 @@ namespace Calbevia.DotNet.IO
                                         else
                                         {
                                             Console.WriteLine("Skipped setting field value, using exising value of: {0}", strAnswer);
+                                            fSuccess = true;
                                         }
                                     }
                                     else

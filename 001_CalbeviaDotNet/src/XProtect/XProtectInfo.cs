@@ -121,7 +121,7 @@ namespace Calbevia.DotNet.XProtect
 								s_oLogger.Info("VideoOS Event Server Parent Folder {0}", new[] { eventServerParent }) ;
 
 								// The Event Server is usually located the "Event Server" folder in the XProtect Installation directory.
-								valueRetVal = @"C:\Program Files\Calbevia\MIPPlugins";
+								valueRetVal = Path.Combine(eventServerParent, "MIPPlugins");
 								s_oLogger.Info("VideoOS MIPPlugins Folder {0}", new[] { valueRetVal });
 							}
 						}

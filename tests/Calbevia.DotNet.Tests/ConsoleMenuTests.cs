@@ -1,0 +1,167 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+using Calbevia.DotNet.CLI;
+
+using Xunit;
+
+namespace Calbevia.DotNet.Tests
+{
+    /// <summary>
+    /// The menus read keys from a terminal, so each runs in a console program under a pseudo-terminal
+    /// (util-linux script) and is typed to.
+    /// </summary>
+    public class ConsoleMenuTests : IDisposable
+    {
+        private const string CURSOR_REQUEST = "\x1b[6n";
+
+        private const string PROGRAM_SOURCE = @"
+using System;
+using System.Net;
+using Calbevia.DotNet.CLI;
+using Calbevia.DotNet.IO;
+public class Target { public IPAddress Address { get; set; } public int Port { get; set; } }
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+        if (args[0] == ""menu"")
+        {
+            var menu = new OnScreenMenu();
+            foreach (var c in ""0123456789ABCDEFGHIJKLMO"")
+            {
+                menu.Add((ConsoleKey)Enum.Parse(typeof(ConsoleKey), char.IsDigit(c) ? ""D"" + c : c.ToString()), ""Action "" + c, (k, s) => Console.WriteLine(""ran "" + s));
+            }
+            menu.Run();
+        }
+        else
+        {
+            var target = new Target { Port = 80 };
+            ConsoleTypeEditorMenu.FromType(target).Run();
+            Console.WriteLine(""result {0}:{1}"", target.Address, target.Port);
+        }
+    }
+}";
+
+        private readonly string m_strDir = Path.Combine(Path.GetTempPath(), "ConsoleMenuTests-" + Guid.NewGuid().ToString("N"));
+        private readonly StringBuilder m_output = new StringBuilder();
+        private Process m_process;
+        private int m_nAnswered;
+
+        public void Dispose()
+        {
+            if (m_process != null && !m_process.HasExited)
+            {
+                m_process.Kill();
+            }
+            Directory.Delete(m_strDir, true);
+        }
+
+        private void Start(string strMode)
+        {
+            Directory.CreateDirectory(m_strDir);
+            File.Copy(typeof(OnScreenMenu).Assembly.Location, Path.Combine(m_strDir, "Calbevia.DotNet.dll"));
+            var program = Path.Combine(m_strDir, "Menu.exe");
+            ServiceHostTests.Compile(PROGRAM_SOURCE, program, m_strDir);
+            var start = new ProcessStartInfo("script", "-qfec \"mono '" + program + "' " + strMode + "\" /dev/null")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["TERM"] = "xterm";
+            m_process = Process.Start(start);
+            var stream = m_process.StandardOutput.BaseStream;
+            Task.Run(() =>
+            {
+                var buffer = new byte[256];
+                int nRead;
+                while ((nRead = stream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    lock (m_output)
+                    {
+                        m_output.Append(Encoding.ASCII.GetString(buffer, 0, nRead));
+                        // Answer Mono's cursor position requests as a terminal would, before anything is typed.
+                        for (; m_nAnswered < Count(CURSOR_REQUEST); m_nAnswered++)
+                        {
+                            m_process.StandardInput.Write("\x1b[1;1R");
+                            m_process.StandardInput.Flush();
+                        }
+                    }
+                }
+            });
+        }
+
+        private int Count(string strText)
+        {
+            lock (m_output)
+            {
+                return m_output.ToString().Split(new[] { strText }, StringSplitOptions.None).Length - 1;
+            }
+        }
+
+        /// <summary>
+        /// Waits until the text has been printed <paramref name="nTimes"/> times, then types the keys.
+        /// </summary>
+        private void Type(string strKeys, string strAwaited, int nTimes = 1)
+        {
+            var watch = Stopwatch.StartNew();
+            while (Count(strAwaited) < nTimes)
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "Not printed: " + strAwaited + Environment.NewLine + m_output);
+                Thread.Sleep(50);
+            }
+            lock (m_output)
+            {
+                m_process.StandardInput.Write(strKeys);
+                m_process.StandardInput.Flush();
+            }
+        }
+
+        private string WaitForExit()
+        {
+            Assert.True(m_process.WaitForExit(30000), m_output.ToString());
+            Thread.Sleep(200);
+            return m_output.ToString();
+        }
+
+        [Fact]
+        public void OnScreenMenu_DrawsOnlyOnChanges_AndPagesToTheLastAction()
+        {
+            const string HEADER = "Please select one of the following options :";
+            Start("menu");
+            Type("", "for next page");
+            Thread.Sleep(1000);
+            Assert.Equal(1, Count(HEADER));
+
+            // 24 actions, a header and a footer on a 25-line page: the last action is on page 2.
+            Assert.Equal(0, Count("O - Action O"));
+            Type("n", HEADER);
+            Type("o", "O - Action O");
+            Type("q", "ran Action O");
+
+            WaitForExit();
+            Assert.Equal(3, Count(HEADER));
+            Assert.Equal(2, Count("O - Action O"));
+        }
+
+        [Fact]
+        public void ConsoleTypeEditorMenu_EnterKeepsTheValueAfterARefusedEntry_AndAnAddressIsTyped()
+        {
+            Start("edit");
+            Type("1", "Q) Quit");
+            Type("abc\r", "Port [System.Int32] : " + CURSOR_REQUEST);
+            Type("\r", "Port [System.Int32] : " + CURSOR_REQUEST, 2);
+            Type("0", "Q) Quit", 2);
+            Type("192.168.7.7\r", "Address [System.Net.IPAddress] : " + CURSOR_REQUEST);
+            Type("q", "Address [System.Net.IPAddress] = 192.168.7.7");
+
+            Assert.Contains("result 192.168.7.7:80", WaitForExit());
+        }
+    }
+}
