@@ -20,6 +20,7 @@ namespace Calbevia.DotNet.Tests
             Assert.NotEqual("s3cret pa$$", cipher);
             Assert.Equal("s3cret pa$$", OldSymmetricEncryption.Decrypt(cipher, "key"));
             Assert.NotEqual("s3cret pa$$", TryDecrypt(cipher, "other key"));
+            Assert.Equal("Grüße, 東京", OldSymmetricEncryption.Decrypt(OldSymmetricEncryption.Encrypt("Grüße, 東京", "key"), "key"));
         }
 
         private static string TryDecrypt(string cipher, string password)

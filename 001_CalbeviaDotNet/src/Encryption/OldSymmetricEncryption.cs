@@ -37,7 +37,7 @@ namespace Calbevia.DotNet.Encryption
 			if (kv.Key == null)
 				throw new InvalidOperationException("Password must be provided or set.");
 
-			var input = new ASCIIEncoding().GetBytes(plainText);
+			var input = Encoding.UTF8.GetBytes(plainText);
 			var rijndaelManaged = new RijndaelManaged();
 			var cryptoTransform = rijndaelManaged.CreateEncryptor(kv.Key, kv.Vector);
 			var memoryStream = new MemoryStream();
@@ -66,10 +66,12 @@ namespace Calbevia.DotNet.Encryption
 			var memoryStream = new MemoryStream(input);
 			var cryptoStream = new CryptoStream(memoryStream, cryptoTransform, CryptoStreamMode.Read);
 			var output = new byte[input.Length];
-			var readBytes = cryptoStream.Read(output, 0, output.Length);
+			var readBytes = 0;
+			for (int read; (read = cryptoStream.Read(output, readBytes, output.Length - readBytes)) > 0;)
+				readBytes += read;
 			memoryStream.Close();
 			cryptoStream.Close();
-			return new ASCIIEncoding().GetString(output, 0, readBytes);
+			return Encoding.UTF8.GetString(output, 0, readBytes);
 		}
 
 		// Generate a Crypto Key and Initialization Vector from a password
@@ -140,7 +142,8 @@ namespace Calbevia.DotNet.Encryption
 				using (var cryptoStream = new CryptoStream(memoryStream, cryptoTransform, CryptoStreamMode.Read))
 				{
 					output = new byte[input.Length];
-					readBytes = cryptoStream.Read(output, 0, output.Length);
+					for (int read; (read = cryptoStream.Read(output, readBytes, output.Length - readBytes)) > 0;)
+						readBytes += read;
 					memoryStream.Close();
 					cryptoStream.Close();
 				}
