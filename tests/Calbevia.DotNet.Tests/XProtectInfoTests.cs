@@ -65,6 +65,10 @@ namespace Calbevia.DotNet.Tests
             SetImagePath(SERVICE_NAME, "\"" + Path.Combine(strServerDir, "VideoOS.Event.Server.exe") + "\"");
             Assert.Equal(Path.Combine(m_strDir, "MIPPlugins"), XProtectInfo.MIPPluginFolder);
             Assert.Equal(Path.Combine(m_strDir, "ACM"), XProtectInfo.AcmServerFolder);
+
+            // Without the access control assembly the version checks answer false, as when unreadable.
+            File.Delete(Path.Combine(strServerDir, "VideoOS.Platform.AccessControl.dll"));
+            Assert.False(XProtectInfo.xprotectIsLessThan2019R1());
         }
 
         [Fact]

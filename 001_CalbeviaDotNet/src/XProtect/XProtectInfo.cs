@@ -326,12 +326,13 @@ namespace Calbevia.DotNet.XProtect
 			}
 
 			// The product version of the access-control assembly in the event server folder is
-			// taken as the installed version.
-			string versionInfoStr = FileVersionInfo.GetVersionInfo(Path.Combine(installDir, "VideoOS.Platform.AccessControl.dll")).ProductVersion;
+			// taken as the installed version; a missing assembly gives no version.
+			string strDllPath = Path.Combine(installDir, "VideoOS.Platform.AccessControl.dll");
+			string versionInfoStr = File.Exists(strDllPath) ? FileVersionInfo.GetVersionInfo(strDllPath).ProductVersion : null;
 
 			if (string.IsNullOrWhiteSpace(versionInfoStr))
 			{
-				s_oLogger.Error("XProtectInfo.xprotectIsLessThan2016R3() - The file info for \"{0}\" did not contain product version. Will assume that the XProtect version is >= 2016 R3.");
+				s_oLogger.Error("XProtectInfo.xprotectIsLessThan2016R3() - The file \"{0}\" is missing or its file info did not contain product version. Will assume that the XProtect version is >= 2016 R3.", strDllPath);
 				return null;
 			}
 
