@@ -699,11 +699,11 @@ namespace Calbevia.DotNet.Wmi
                 return path;    // ==>
             }
 
-            // Cuts at the first ':'. For example, "\\.\root\cimv2:Win32_Disk.Id='C:'" gives
-            // "Win32_Disk.Id='C:'". A ':' inside a key value is kept, because only the first one
-            // is the split point.
+            // Cuts at the first ':' before any '='. For example, "\\.\root\cimv2:Win32_Disk.Id='C:'"
+            // gives "Win32_Disk.Id='C:'", and "Win32_Disk.Id='C:'" has no namespace and is kept.
             int iIndex = path.IndexOf(PATH_SPLIT_CHAR);
-            if (-1 != iIndex)
+            int iEquals = path.IndexOf(EQUALS);
+            if (-1 != iIndex && (-1 == iEquals || iIndex < iEquals))
             {
                 return path.Substring((iIndex + 1));
             }
@@ -775,13 +775,13 @@ namespace Calbevia.DotNet.Wmi
 
             foreach (KeyValuePair<string, object> pair in keyProps)
             {
-                // String values are single-quoted; other values are written through their default
-                // formatting. For example, {Id: 5} gives "Id=5". Key order follows the
-                // dictionary's enumeration order.
+                // String values are single-quoted, with backslashes and single quotes escaped by a
+                // backslash; other values are written through their default formatting. For
+                // example, {Id: 5} gives "Id=5". Key order follows the dictionary's enumeration order.
                 string valStr = pair.Value as string;
                 if (null != valStr)
                 {
-                    keyPropPart = string.Format(UNIQUE_ID_STR_KEY_PROP_PART_STR, pair.Key, pair.Value);
+                    keyPropPart = string.Format(UNIQUE_ID_STR_KEY_PROP_PART_STR, pair.Key, valStr.Replace(BACKSLASH, BACKSLASH_DOUBLE).Replace("'", @"\'"));
                 }
                 else
                 {
@@ -885,10 +885,9 @@ namespace Calbevia.DotNet.Wmi
                 return null;    // ==>
             }
 
-            // Greedy match from the first ':' to the last '.'. For example,
-            // "ns:Win32_Disk.Id='C:'" gives "Win32_Disk". A '.' inside a key value extends the
-            // match past the class name.
-            Match aMatch = Regex.Match(path, @":(.+)\.");
+            // Match from the first ':' to the next '.'. For example,
+            // "ns:Win32_Disk.Id='C:'" gives "Win32_Disk".
+            Match aMatch = Regex.Match(path, @":(.+?)\.");
             if (!aMatch.Success)
             {
                 Logger.Error("WmiUtils.getClassName() - Failed to find class name in \"{0}\".", path);
@@ -939,9 +938,10 @@ namespace Calbevia.DotNet.Wmi
                     
                     propName = path.Substring(iIndex, (iNameStart - iIndex));
 
-                    // A value is assumed to end at the next comma. A quoted value that itself
-                    // contains a comma is cut there, and the rest is read as a new key.
-                    iValueStop = path.IndexOf(COMMA, iNameStart);
+                    // A value ends at the next comma; a quoted value, at the next comma after its
+                    // closing quote.
+                    int iQuoteStop = (iNameStart + 1 < path.Length && ('\'' == path[iNameStart + 1] || '"' == path[iNameStart + 1])) ? path.IndexOf(path[iNameStart + 1], iNameStart + 2) : -1;
+                    iValueStop = path.IndexOf(COMMA, (-1 != iQuoteStop) ? iQuoteStop : iNameStart);
                     if (-1 != iValueStop)
                     {
                         propValue = path.Substring((iNameStart + 1), iValueStop - (iNameStart + 1));
