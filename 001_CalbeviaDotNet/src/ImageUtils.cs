@@ -13,7 +13,7 @@ namespace Calbevia.DotNet
 		/// Convert byte array to BitmapImage ( for PictureEditor Icon property )
 		/// </summary>
 		/// <param name="pictureBytes">Byte Array containing the picture</param>
-		/// <returns>BitmapImage or null if the pictureBytes is null or empty. </returns>
+		/// <returns>BitmapImage or null if the pictureBytes is null, empty or not a decodable picture. </returns>
 		public static BitmapImage GetPicture(byte[] pictureBytes)
 		{
 			BitmapImage retVal = null;
@@ -37,6 +37,7 @@ namespace Calbevia.DotNet
 				}
 				catch (System.Exception)
 				{
+					retVal = null;
 				}
 			}
 			return retVal;
