@@ -28,7 +28,7 @@ namespace Calbevia.DotNet.Composition
         /// <returns></returns>
         private static TResult RunMethodInAnotherAppDomain<TClassToRunInAppDomain, TResult>(string strAppDomainName, Func<TClassToRunInAppDomain, TResult> fnDoSomething, IEnumerable<string> astrResolvePaths, params AssemblyName[] asmsToLoad) where TClassToRunInAppDomain : class
         {
-            // Left null if CreateDomain throws; the finally block then passes null to Unload.
+            // Left null if CreateDomain throws; the finally block then has nothing to unload.
             AppDomain addDiscoveryDomain = null;
             TResult result = default(TResult);
             try
@@ -61,7 +61,10 @@ namespace Calbevia.DotNet.Composition
             {
                 // Unloading drops every assembly loaded while scanning, so inspected files are not
                 // held open by the host domain.
-                AppDomain.Unload(addDiscoveryDomain);
+                if (null != addDiscoveryDomain)
+                {
+                    AppDomain.Unload(addDiscoveryDomain);
+                }
             }
 
             return result;
@@ -105,10 +108,11 @@ namespace Calbevia.DotNet.Composition
                 {
                     using (StreamWriter sw = File.CreateText(strNLogConfigFilePath))
                     {
-                        // Strips the common application data root so the written paths rebuild
-                        // from NLog's specialfolder; a path outside that root is kept whole and
-                        // doubled onto the root.
-                        string relativeConfigFolder = Path.GetDirectoryName(strNLogConfigFilePath).Replace(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), string.Empty).Replace('\\', '/');
+                        // Under the common application data root the written paths rebuild from
+                        // NLog's specialfolder; a folder outside that root is written whole.
+                        string commonDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                        string configFolder = Path.GetDirectoryName(strNLogConfigFilePath);
+                        string logConfigFolder = (configFolder.StartsWith(commonDataFolder, StringComparison.OrdinalIgnoreCase) ? "${specialfolder:folder=CommonApplicationData}" + configFolder.Substring(commonDataFolder.Length) : configFolder).Replace('\\', '/');
                         sw.Write(
                             @"<?xml version=""1.0"" encoding=""utf-8"" ?>
     <nlog xmlns=""http://www.nlog-project.org/schemas/NLog.xsd""
@@ -122,8 +126,8 @@ namespace Calbevia.DotNet.Composition
                 layout           = ""${date:format=yyyy-MM-dd HH\:mm\:ss\:fff} [${threadid}] ${level} ${message} ${onexception:EXCEPTION OCCURRED\\:${exception:format=Type,Message,Method,StackTrace}}""
                 archiveEvery     = ""Day""
                 archiveNumbering = ""Rolling""
-                archiveFileName  = ""${specialfolder:folder=CommonApplicationData}" + relativeConfigFolder + @"/logs/AssemblyScanner-${machinename}-{####}.log""
-                fileName         = ""${specialfolder:folder=CommonApplicationData}" + relativeConfigFolder + @"/logs/AssemblyScanner-${machinename}.log""
+                archiveFileName  = """ + logConfigFolder + @"/logs/AssemblyScanner-${machinename}-{####}.log""
+                fileName         = """ + logConfigFolder + @"/logs/AssemblyScanner-${machinename}.log""
                 keepFileOpen     = ""false""
                 enableFileDelete = ""true""
                 maxArchiveFiles  = ""9""

@@ -64,7 +64,7 @@ namespace Calbevia.DotNet.Extensions
 				var addrsNic = GetNicAddresses(nic);
 				addresses = addresses.Union(addrsNic,
 					LinqEqualityComparer<UnicastIPAddressInformation>.From(
-						(x, y) => x.Address != y.Address,
+						(x, y) => x.Address.Equals(y.Address),
 						u => u.Address.GetHashCode()));
 			}
 
