@@ -408,16 +408,25 @@ namespace Calbevia.ACMServer.MipPlugin.Settings
 
 
 
+            string strPluginTypeDir = Path.Combine( @"C:\ProgramData\VideoOS\ACMServers", strPluginType );
+
+            if ( !Directory.Exists( strPluginTypeDir ) )
+            {
+                Logger.Error( "ACMSPluginSettings.ReadJsonConfig() - No connection profiles dir = \"{0}\".", strPluginTypeDir );
+
+                return;
+            } // if
+
             // Each subdirectory is one installed connection profile. The one with the highest
-            // Version wins; on equal versions the first one enumerated is kept. A missing folder
-            // throws here, and that exception is not caught inside this method.
-            foreach ( string dir in Directory.GetDirectories( Path.Combine( @"C:\ProgramData\VideoOS\ACMServers", strPluginType ) ) )
+            // Version wins; on equal versions the first one enumerated is kept.
+            foreach ( string dir in Directory.GetDirectories( strPluginTypeDir ) )
             {
                 oPluginDef = ReadJsonConfigSettings( dir );
 
-                if ( oPluginDef == null )
+                // A definition whose Version is absent or malformed is skipped like an unreadable one.
+                if ( oPluginDef == null || !Version.TryParse( oPluginDef.Version, out oMipPluginDefVersion ) )
                 {
-                    Logger.Error( "ACMSPluginSettings.ReadJsonConfig() - Null plugin definition for dir = \"{0}\".", dir );
+                    Logger.Error( "ACMSPluginSettings.ReadJsonConfig() - Null plugin definition or version for dir = \"{0}\".", dir );
 
                     continue;
                 } // if
@@ -426,14 +435,10 @@ namespace Calbevia.ACMServer.MipPlugin.Settings
                 {
                     s_PluginDefDir = dir;
                     s_oPluginDef = oPluginDef;
-                    // new Version throws on a null or malformed Version string. A bad file that
-                    // still parsed would abort the whole scan at this point.
-                    oLatestMipPluginDefVersion = new Version( s_oPluginDef.Version );
+                    oLatestMipPluginDefVersion = oMipPluginDefVersion;
                 }
                 else
                 {
-                    oMipPluginDefVersion = new Version( oPluginDef.Version ); // Parse it. 
-
                     if ( oMipPluginDefVersion > oLatestMipPluginDefVersion )
                     {
                         s_PluginDefDir = dir;
@@ -488,12 +493,13 @@ namespace Calbevia.ACMServer.MipPlugin.Settings
                 return;
             } // if
 
+            string strConfigFile = Path.Combine( pluginDir, ConfigFileName );
+
             try
             {
-                // FileMode.Create truncates any existing file. A serialization failure after
-                // opening therefore leaves an empty or partial config, which the next read will
-                // reject.
-                using ( System.IO.FileStream fs = File.Open( Path.Combine( pluginDir, ConfigFileName ), System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read ) )
+                // Written to a temporary file that then replaces the config, so a serialization or
+                // write failure leaves the old config whole; the failure reaches the caller.
+                using ( System.IO.FileStream fs = File.Open( strConfigFile + ".tmp", System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read ) )
                 {
                     using ( System.IO.StreamWriter sw = new System.IO.StreamWriter( fs ) )
                     {
@@ -506,10 +512,21 @@ namespace Calbevia.ACMServer.MipPlugin.Settings
                         sw.Close( );
                     } // using
                 } // using
+
+                if ( File.Exists( strConfigFile ) )
+                {
+                    File.Replace( strConfigFile + ".tmp", strConfigFile, null );
+                }
+                else
+                {
+                    File.Move( strConfigFile + ".tmp", strConfigFile );
+                } // else
             }
             catch ( Exception fnEx )
             {
                 Logger.Error( fnEx, "Error in WriteJsonConfig" );
+
+                throw;
             } // catch
         } // WriteJsonConfig
 
