@@ -264,6 +264,9 @@ namespace Calbevia.ACMServer.MipPlugin
             catch (Exception e)
             {
                 Logger.Error(e, "ERROR: updateConnProfileDataMembers");
+                Client.Dispose();
+                Client = oldClient;
+                Id = oldId;
                 return;
             }
 
