@@ -136,12 +136,10 @@ namespace Calbevia.ACMServer.MipPlugin.Managers
             {
                 Logger.Info( "ApplyConfiguration Method" );
 
-                // The configuration is stored locally before the server call. If the call then
-                // fails, CurrentConfiguration already holds the new configuration even though the
-                // server does not.
-                this.CurrentConfiguration = configuration;
-
                 this.System.Client.SystemPostApplyConfiguration( this.System.Id, configuration.ToACMS( ) ).GetAwaiter( ).GetResult( );
+
+                // Stored only once the server has taken it, so a failed call keeps the old one.
+                this.CurrentConfiguration = configuration;
 
                 // Runs only when the apply call succeeds, and tells the server that the
                 // configuration has changed.
