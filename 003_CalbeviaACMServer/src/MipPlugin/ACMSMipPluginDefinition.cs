@@ -31,6 +31,8 @@ namespace Calbevia.ACMServer.MipPlugin
 
                 if(ACMSPluginSettings.Definition != null && ACMSPluginSettings.Definition.Plugins != null)
                 {
+                    // Plugins built by an earlier read that then failed are dropped, not added twice.
+                    _accessControlPlugins.Clear();
                     foreach (var plg in ACMSPluginSettings.Definition.Plugins.ToArray())
                     {
                         // Each constructor contacts the server or reads the cache, and it throws
@@ -69,7 +71,8 @@ namespace Calbevia.ACMServer.MipPlugin
 
         internal static void InitializeLogging()
         { 
-            if (!IsLoggingInitialized)
+            // The log folder is named by the definition's id; without a definition NLog stays unconfigured.
+            if (!IsLoggingInitialized && ACMSPluginSettings.Definition != null)
             {
                 //Default utf 8 no bom
                 if (!File.Exists(ACMSPluginSettings.NLogConfigFilePath))
