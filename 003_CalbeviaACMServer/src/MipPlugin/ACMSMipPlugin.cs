@@ -142,13 +142,15 @@ namespace Calbevia.ACMServer.MipPlugin
 
                 ExceptionHelper.TryCatch(Logger, $"Icon Property: ACMServer PluginGetIconById", () =>
                 {
-                    ico = new Icon(m_client.PluginGetIconById(AcmSvrId, "app.ico").Result);
+                    using (Stream stream = m_client.PluginGetIconById(AcmSvrId, "app.ico").Result)
+                        ico = new Icon(stream);
                 });
 
                 if (ico == null)
                     return null;
 
-                return ico.ToBitmap();
+                using (ico)
+                    return ico.ToBitmap();
             }
         }
 

@@ -204,14 +204,10 @@ namespace Calbevia.ACMServer.MipPlugin.Settings
                 // only that icon.
                 try
                 {
-                    using (MemoryStream iconMemStream = new MemoryStream(Convert.FromBase64String(kv.IconBase64)))
-                    {
-                        // The Bitmap is built from a stream that is disposed right after, while
-                        // the image stays in use. GDI+ bitmaps may need their source stream to
-                        // stay open.
-                        Image icon = new Bitmap(iconMemStream);
-                        retVal.Add(new ACIconInfo(kv.Key, icon));
-                    }
+                    // GDI+ reads a bitmap's source stream for as long as the bitmap lives, so the
+                    // stream is left open; a MemoryStream holds no handle.
+                    Image icon = new Bitmap(new MemoryStream(Convert.FromBase64String(kv.IconBase64)));
+                    retVal.Add(new ACIconInfo(kv.Key, icon));
                 }
                 catch (Exception e)
                 {
