@@ -184,7 +184,10 @@ namespace Calbevia.ACMServer.Plugins
         }
         public static ACMSEventType ToACMS(this ACEventType acType)
         {
-            return new ACMSEventType(acType.Id, acType.Name, acType.IconKey, acType.Properties.ToACMS(), acType.Categories);
+            return new ACMSEventType(acType.Id, acType.Name, acType.IconKey, acType.Properties.ToACMS(), acType.Categories)
+            {
+                IsEnabled = acType.IsEnabled
+            };
         }
 
         public static ACStateType ToAC(this ACMSStateType self)
