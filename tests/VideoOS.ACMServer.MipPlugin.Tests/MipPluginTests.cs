@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Calbevia.ACMServer.MipPlugin;
 using Calbevia.ACMServer.MipPlugin.Settings;
+using Calbevia.ACMServer.Plugins;
 using VideoOS.Helpers.Plugins;
 using VideoOS.Platform.AccessControl.Alarms;
 using VideoOS.Platform.AccessControl.Elements;
@@ -60,6 +61,40 @@ namespace VideoOS.ACMServer.MipPlugin.Tests
             {
                 ACMSPluginSettings.Definition.Uri = strUri;
             }
+        }
+
+        [Fact]
+        public void Definition_ReadAgainAfterAPluginFailed_ListsEachPluginOnce()
+        {
+            var unknown = new ACMSPluginBase { Id = Guid.NewGuid() };
+            ACMSPluginSettings.Definition.Plugins.Add(unknown);
+            try
+            {
+                var definition = new ACMSMipPluginDefinition();
+
+                Assert.Throws<ApplicationException>(() => definition.ACPlugins);
+                ACMSPluginSettings.Definition.Plugins.Remove(unknown);
+                Assert.Single(definition.ACPlugins);
+            }
+            finally
+            {
+                ACMSPluginSettings.Definition.Plugins.Remove(unknown);
+            }
+        }
+
+        [Fact]
+        public void Settings_SkipAProfileWithABadVersion_AndLoadNoneWithoutAProfilesFolder()
+        {
+            string strMain = File.ReadAllText(Path.Combine(m_host.ProfilesDir, "Main", "ACMServerPluginSettings.json"));
+            foreach (var profile in new[] { "A", "B" })
+            {
+                string dir = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(m_host.ProfilesDir), "BadVersion", profile)).FullName;
+                File.WriteAllText(Path.Combine(dir, "ACMServerPluginSettings.json"), profile == "A" ? strMain.Replace("\"1.0.0.0\"", "\"one\"") : strMain);
+            }
+
+            Assert.Equal("B", LoadedProfileOf("BadVersion"));
+            // A fresh install: no profiles folder for the plugin's type yet.
+            Assert.Null(LoadedProfileOf("Fresh"));
         }
 
         [Fact]
@@ -233,6 +268,11 @@ namespace VideoOS.ACMServer.MipPlugin.Tests
                 }
                 // The system of the profile left behind is closed.
                 Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => m_host.Server.System.GetSystem(mainId));
+
+                // A profile whose server can't be reached leaves the system on the one it had.
+                hosted.System.SetProperties(PluginHost.Properties("Down"));
+                Assert.Equal(ACMSMipPlugin.ComputeSystemKey("Demo Door Access", "Second"), ((ACMSMipSystem)hosted.System).Id);
+                Assert.True(hosted.System.CommandManager.ExecuteCommand("door-1", "cmd-lock").Executed);
             }
         }
 
@@ -249,10 +289,41 @@ namespace VideoOS.ACMServer.MipPlugin.Tests
                 Assert.Null(hosted.System.CredentialHolderManager.SearchCredentialHolders("Al", 10));
                 Assert.False(hosted.System.ConnectionManager.ValidateUserCredentials("guard", "guard1").IsValid);
                 Assert.Null(hosted.Fetches.WaitFor(f => true, 500));
+                // A configuration the server didn't take isn't kept as the current one.
+                hosted.System.ConfigurationManager.ApplyConfiguration(ACConfiguration.CreateACConfiguration(DateTime.Now, new ACElement[0]));
+                Assert.Null(((Calbevia.ACMServer.MipPlugin.Managers.ACMSMipPluginConfigurationManager)hosted.System.ConfigurationManager).CurrentConfiguration);
             }
         }
 
         #endregion
+
+        /// <summary>
+        /// The profile (HostName) whose definition ACMSPluginSettings loads on its first use in a fresh application domain,
+        /// with the plugin's files in MIPPlugins\&lt;type&gt;\, as a starting Event Server would.
+        /// </summary>
+        private static string LoadedProfileOf(string type)
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Environment.CurrentDirectory, "MIPPlugins", type)).FullName;
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+            {
+                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)), true);
+            }
+            var domain = AppDomain.CreateDomain(type, null, new AppDomainSetup { ApplicationBase = dir });
+            try
+            {
+                domain.DoCallBack(LoadSettings);
+                return (string)domain.GetData("profile");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void LoadSettings()
+        {
+            AppDomain.CurrentDomain.SetData("profile", ACMSPluginSettings.Definition?.HostName);
+        }
 
         private static T WaitUntil<T>(Func<T> read, Func<T, bool> done)
         {
