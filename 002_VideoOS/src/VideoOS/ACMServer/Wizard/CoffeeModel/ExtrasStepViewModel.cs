@@ -124,9 +124,9 @@ namespace VideoOS.ACMServer.Wizard.CoffeeModel
 
         public override RouteModifier OnNext()
         {
-            // SingleOrDefault throws if more than one flavoring is selected. The jump happens only
-            // when JumpToPriorStep is the only selection.
-            OptionViewModel<Flavorings> viewModel = AvailableFlavorings.OptionModels.SingleOrDefault(option => option.IsSelected);
+            // Several flavorings may be selected; the jump happens whenever JumpToPriorStep is one
+            // of them.
+            OptionViewModel<Flavorings> viewModel = AvailableFlavorings.OptionModels.FirstOrDefault(option => option.IsSelected && option.GetValue() == Flavorings.JumpToPriorStep);
             if (viewModel != null && viewModel.GetValue() == Flavorings.JumpToPriorStep)
             {
                 return new RouteModifier() { JumpToPriorStepViewType = typeof(CoffeeTypeSizePageView) }; 
