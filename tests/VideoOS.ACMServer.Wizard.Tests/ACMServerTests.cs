@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 
 using Microsoft.Win32;
 
@@ -61,6 +64,50 @@ namespace VideoOS.ACMServer.Wizard.Tests
             return nPort;
         }
 
+        /// <summary>
+        /// A server that answers every request 401 with an error body, noting each request.
+        /// </summary>
+        private sealed class RefusingServer : IDisposable
+        {
+            private readonly HttpListener m_listener = new HttpListener();
+
+            public RefusingServer(int nPort)
+            {
+                m_listener.Prefixes.Add($"http://127.0.0.1:{nPort}/");
+                m_listener.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            HttpListenerContext context = m_listener.GetContext();
+                            lock (Requests)
+                            {
+                                Requests.Add(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath + " " + new StreamReader(context.Request.InputStream).ReadToEnd());
+                            }
+                            byte[] abBody = Encoding.UTF8.GetBytes("{\"Message\":\"A valid bearer token is required.\"}");
+                            context.Response.StatusCode = 401;
+                            context.Response.ContentType = "application/json";
+                            context.Response.OutputStream.Write(abBody, 0, abBody.Length);
+                            context.Response.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // The listener was closed.
+                    }
+                }) { IsBackground = true }.Start();
+            }
+
+            public List<string> Requests { get; } = new List<string>();
+
+            public void Dispose()
+            {
+                m_listener.Close();
+            }
+        }
+
         [Fact]
         public void AServersDefinitionsAreFetchedAndRememberedInTheRegistry()
         {
@@ -94,6 +141,29 @@ namespace VideoOS.ACMServer.Wizard.Tests
             Assert.True(unreachable.IsInError);
             Assert.Equal(Properties.Resources.ACMServer_ErrorMessage_CouldNotContactACMServer, unreachable.ErrorMessage);
             Assert.Empty(unreachable.Plugins);
+        }
+
+        [Fact]
+        public void AServerThatRefusesTheSavedCredentialsIsInError()
+        {
+            // Mono's emulated registry answers key names in lower case, so the name is lower case
+            // for the type read back from it to name the saved file's folder.
+            int nPort = FreePort();
+            var definition = new PluginDefinition { Name = m_strName.ToLowerInvariant(), HostName = "127.0.0.1", Username = "wizard", Password = "s3cret" };
+            m_strType = definition.Type;
+            new Server { NameOrIP = "127.0.0.1", Port = nPort, Plugins = { definition } }.ToRegistry(add: false);
+            Assert.True(definition.ToFile(m_strRoot));
+
+            using (var server = new RefusingServer(nPort))
+            {
+                // The token is asked for with the saved credentials and the call retried once;
+                // the second refusal is an error, not an empty configuration.
+                var fromRegistry = Server.FromRegistry().Single(s => s.NameOrIP == "127.0.0.1");
+                Assert.False(Server.FromNetwork(ref fromRegistry));
+                Assert.Equal(Properties.Resources.ACMServer_ErrorMessage_CouldNotContactACMServer, fromRegistry.ErrorMessage);
+                Assert.Equal("POST /ACMServer/token grant_type=password&username=wizard&password=s3cret", server.Requests[1]);
+                Assert.Equal(2, server.Requests.Count(r => r.StartsWith("GET /ACMServer/Configuration")));
+            }
         }
 
         [Fact]

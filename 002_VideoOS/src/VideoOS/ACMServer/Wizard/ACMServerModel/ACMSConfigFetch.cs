@@ -33,22 +33,23 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
         private string m_strUsername = string.Empty;
         private string m_strPassword = string.Empty;
 
-        public ACMSConfigFetch(string baseUri)
+        public ACMSConfigFetch(string baseUri, string strUsername = null, string strPassword = null)
         {
             BaseUri = new Uri(baseUri);
+            m_strUsername = strUsername;
+            m_strPassword = strPassword;
         }
 
         public Uri BaseUri { get; internal set; }
 
         private void RefreshExpiredAuthenticationToken()
         {
-            // Blocks on the async token request with .Result. If the request fails it returns null
-            // and indexing it throws.
+            // Blocks on the async token request with .Result. If the request fails it returns null.
             var rslt = PostCredentialsGetAuthorizationToken(m_strUsername, m_strPassword).Result;
-            var oToken = rslt["access_token"];
-            var oExpiresIn = rslt["expires_in"];
-            // When either field is missing the old token and expiry stay unchanged, so the retry
-            // in CallWebAPI reuses the same token.
+            var oToken = rslt?["access_token"];
+            var oExpiresIn = rslt?["expires_in"];
+            // When the request failed or either field is missing the old token and expiry stay
+            // unchanged, so the retry in CallWebAPI reuses the same token.
             if (oToken != null && oExpiresIn != null)
             {
                 m_strAuthenticationToken = oToken.Value<string>();
@@ -145,8 +146,8 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
             try
             {
                 var resp = await CallWebAPI(async (c) => { return await c.GetAsync("ACMServer/Configuration"); }, nameof(GetConfigurations));
-                // Gets here only after a success or two 401s; in the 401 case the error body is
-                // read as a configuration.
+                // Gets here only after a success or two 401s; the 401 case throws here.
+                resp.EnsureSuccessStatusCode();
                 oRet = await resp.Content.ReadAsAsync<ACMServer>();
             }
             catch { throw; }

@@ -106,15 +106,16 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
         #region Network
 
         /// <summary>
-        /// Fetches the server's plugin definitions from http(s)://nameOrIp:port/. Never null: a
-        /// failure is told by IsInError and ErrorMessage.
+        /// Fetches the server's plugin definitions from http(s)://nameOrIp:port/, asking for a
+        /// token with the given credentials when the server wants one. Never null: a failure is
+        /// told by IsInError and ErrorMessage.
         /// </summary>
-        public static ACMServer FromNetwork(string nameOrIp, int port, bool useSsl)
+        public static ACMServer FromNetwork(string nameOrIp, int port, bool useSsl, string username = null, string password = null)
         {
             ACMServer acmServer = null;
             try
             {
-                var fetch = new ACMSConfigFetch($"{(useSsl ? "https" : "http")}://{nameOrIp}:{port}/");
+                var fetch = new ACMSConfigFetch($"{(useSsl ? "https" : "http")}://{nameOrIp}:{port}/", username, password);
                 // Run on the thread pool: the fetch's awaits would otherwise wait for the UI
                 // thread that this call blocks.
                 acmServer = Task.Run(() => fetch.GetConfigurations()).Result;
@@ -146,12 +147,14 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
         }
 
         /// <summary>
-        /// Refreshes a server read from the registry with its plugin definitions from the network.
+        /// Refreshes a server read from the registry with its plugin definitions from the network,
+        /// signing in with the credentials of its saved plugin definition, if any.
         /// </summary>
         /// <returns>False when the server could not be reached.</returns>
         public static bool FromNetwork(ref ACMServer acmServer)
         {
-            ACMServer fromNetwork = FromNetwork(acmServer.NameOrIP, acmServer.Port, acmServer.UseSSL);
+            PluginDefinition saved = acmServer.Plugins.FirstOrDefault();
+            ACMServer fromNetwork = FromNetwork(acmServer.NameOrIP, acmServer.Port, acmServer.UseSSL, saved?.Username, saved?.Password);
             acmServer.Plugins = fromNetwork.Plugins;
             acmServer.IsInError = fromNetwork.IsInError;
             acmServer.ErrorMessage = fromNetwork.ErrorMessage;
@@ -163,7 +166,8 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
         #region Registry
 
         /// <summary>
-        /// The servers stored by ToRegistry, one per host name, without their plugin definitions.
+        /// The servers stored by ToRegistry, one per host name, each with the plugin definition
+        /// saved in its settings file when there is one.
         /// </summary>
         public static ObservableCollection<ACMServer> FromRegistry()
         {
@@ -189,7 +193,8 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
                                     {
                                         continue;
                                     }
-                                    servers.Add(new ACMServer() { NameOrIP = strHostName, Port = (int)oPort, UseSSL = 0 != (int)(rkServer.GetValue(Constants.USE_SSL) ?? 0) });
+                                    PluginDefinition saved = PluginDefinition.FromFile(strType, strHostName);
+                                    servers.Add(new ACMServer() { NameOrIP = strHostName, Port = (int)oPort, UseSSL = 0 != (int)(rkServer.GetValue(Constants.USE_SSL) ?? 0), Plugins = saved == null ? null : new List<PluginDefinition> { saved } });
                                 }
                             }
                         }

@@ -566,6 +566,28 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
 
             return bResult;
         }
+
+        /// <summary>
+        /// Reads the settings file that ToFile saved for a type and host, its password decrypted.
+        /// </summary>
+        /// <returns>Null when there is no such file or it can't be read.</returns>
+        public static PluginDefinition FromFile(string strType, string strHostName)
+        {
+            string strSettingsFile = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), $"VideoOS\\ACMServers", strType, strHostName, ConfigFileName);
+            try
+            {
+                if (File.Exists(strSettingsFile))
+                {
+                    var config = new JsonSerializerSettings() { UseEncryptionAttribute = true };
+                    return JObject.Parse(File.ReadAllText(strSettingsFile)).Property("PluginDefinition").Value.ToObject(typeof(PluginDefinition), JsonSerializer.Create(config)) as PluginDefinition;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, $"{nameof(PluginDefinition)}.{nameof(FromFile)}() - Failed to read \"{strSettingsFile}\".");
+            }
+            return null;
+        }
         #endregion public Methods
         #region public ICloneable methods
 
