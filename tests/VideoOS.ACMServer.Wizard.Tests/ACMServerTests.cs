@@ -197,11 +197,21 @@ namespace VideoOS.ACMServer.Wizard.Tests
             Assert.Equal(m_strType, read.Type);
             Assert.Equal("acm1", read.HostName);
 
+            // Installing it again is refused and leaves the installation alone.
+            Assert.False(definition.InstallToDisk(strMipPlugins));
+            Assert.True(File.Exists(Path.Combine(strMipPlugins, m_strType, "VideoOS.ACMServer.MipPlugin.dll")));
+            Assert.True(definition.IsInstalledInRegistry);
+
             Assert.True(definition.UninstallFromDisk(strMipPlugins), definition.OperationErrorMessage);
             Assert.False(Directory.Exists(Path.Combine(strMipPlugins, m_strType)));
             Assert.False(Directory.Exists(strSettingsDir));
             Assert.False(definition.IsInstalledInRegistry);
             Assert.False(definition.UninstallFromDisk(strMipPlugins));
+
+            // A first install with no registry entry for the host yet is recorded too.
+            Registry.LocalMachine.DeleteSubKeyTree(REG_KEY_ACMSERVERS + "\\" + m_strType);
+            Assert.True(definition.InstallToDisk(strMipPlugins), definition.OperationErrorMessage);
+            Assert.True(definition.IsInstalledInRegistry);
         }
 
         [Fact]
@@ -220,6 +230,9 @@ namespace VideoOS.ACMServer.Wizard.Tests
             Assert.False(definition.InstallToDisk(strMipPlugins));
             Assert.False(definition.IsSuccessfulOperation);
             Assert.False(definition.IsInstalledInRegistry);
+            // The copied files are rolled back, and the message tells of the copy.
+            Assert.False(Directory.Exists(Path.Combine(strMipPlugins, m_strType)));
+            Assert.Equal(string.Format(Properties.Resources.PluginDefinition_OperationalError_ErrorCopyingFiles, Path.Combine(strMipPlugins, m_strType)), definition.OperationErrorMessage);
         }
     }
 }

@@ -364,12 +364,12 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
                         catch (Exception ex)
                         {
                             Logger.Error(ex, "ERROR InstallToDisk CopyDirectory");
+                            // Forced, since this host isn't marked installed yet, and run first so
+                            // that the failure and its message stand.
+                            UninstallFromDisk(strCalbeviaMIPPluginFolder, true);
                             bResult = false;
                             IsSuccessfulOperation = false;
                             OperationErrorMessage = string.Format(Resources.PluginDefinition_OperationalError_ErrorCopyingFiles, strTargetDirectory);
-                            // Rollback only acts if the registry already marks this host
-                            // installed, since forceUninstall is false.
-                            UninstallFromDisk(strCalbeviaMIPPluginFolder, false);
                             return bResult;
                         }
 
@@ -405,9 +405,9 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
                 bResult = false;
                 IsSuccessfulOperation = false;
 
-                // Path.Combine throws on a null folder, which escapes this method.
+                // Path.Combine throws on a null folder, which escapes this method. A refused install
+                // leaves an existing installation alone.
                 OperationErrorMessage = string.Format(Resources.PluginDefinition_OperationalError_MIPPluginFolderNotFound, Path.Combine(strCalbeviaMIPPluginFolder, Name));
-                UninstallFromDisk(strCalbeviaMIPPluginFolder, false);
                 return bResult;
             }
 
@@ -435,9 +435,6 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
             {
                 try
                 {
-                    // Cleared before removing folders so ToRegistry below writes 0 for this host.
-                    IsInstalledOnDisk = false;
-
                     //This section executes only if there is not second ACM plugin definition installed
                     if (InstallUtils.isOnlyInstalledPluginDef(this))
                     {
@@ -445,10 +442,12 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
                     }
 
                     // Both removals run before the registry update; if either throws, the registry
-                    // keeps the old install state.
+                    // and IsInstalledOnDisk keep the old install state.
                     RemoveMipPluginTypeFolder(strTargetDirectory);
                     RemoveSettingFolder();
 
+                    // Cleared after removing folders so ToRegistry below writes 0 for this host.
+                    IsInstalledOnDisk = false;
                     ToRegistry(true);
                     bResult = true;
                     IsSuccessfulOperation = true;
@@ -482,10 +481,9 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
             {
                 using (RegistryKey rkSvr = Registry.LocalMachine.CreateSubKey(acmServerRegKey))
                 {
-                    // A new key always starts at 0, even when fUpdateInstallState is true, so a
-                    // first install needs a second call to record 1.
+                    // A new key starts at 0, unless fUpdateInstallState records the install state.
                     object v = rkSvr.GetValue(Constants.IS_INSTALLED_ON_DISK);
-                    if (v == null)
+                    if (v == null && !fUpdateInstallState)
                     {
                         rkSvr.SetValue(Constants.IS_INSTALLED_ON_DISK, 0x00000000, RegistryValueKind.DWord);
                     }
@@ -498,7 +496,7 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
                 using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(acmSvrTypeRegKey))
                 {
                     object v = rk.GetValue(Constants.INSTALL_PATH);
-                    if (v == null)
+                    if (v == null && !fUpdateInstallState)
                     {
                         rk.SetValue(Constants.INSTALL_PATH, string.Empty, RegistryValueKind.String);
                     }
