@@ -665,12 +665,18 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
                 InstallUtils.stopCalbeviaEventService("PluginDefinition.RemoveMipPluginTypeFolder");
             }
 
-            FileSystem.DeleteDirectory(pluginDir, DeleteDirectoryOption.DeleteAllContents);
-
-            // Restarted only if it was running before; a service already stopping is left stopped.
-            if (ServiceControllerStatus.Stopped != status && ServiceControllerStatus.StopPending != status)
+            try
             {
-                InstallUtils.startCalbeviaEventService("PluginDefinition.RemoveMipPluginTypeFolder");
+                FileSystem.DeleteDirectory(pluginDir, DeleteDirectoryOption.DeleteAllContents);
+            }
+            finally
+            {
+                // Restarted only if it was running before, even when the delete throws; a service
+                // already stopping is left stopped.
+                if (ServiceControllerStatus.Stopped != status && ServiceControllerStatus.StopPending != status)
+                {
+                    InstallUtils.startCalbeviaEventService("PluginDefinition.RemoveMipPluginTypeFolder");
+                }
             }
         }
 
