@@ -91,7 +91,7 @@ namespace VideoOS.ACMServer.Wizard.ACMServerViewModel
         public static Boolean ServiceStart(String strServiceName, TimeSpan tsWait)
         {
             Boolean blnSuccess = false;
-            ServiceController oSC = new ServiceController(strServiceName);
+            using ServiceController oSC = new ServiceController(strServiceName);
             // Status is read outside the try block, so an exception from this read reaches the
             // caller.
             if ((oSC != null) && (oSC.Status == ServiceControllerStatus.Stopped))
@@ -119,7 +119,7 @@ namespace VideoOS.ACMServer.Wizard.ACMServerViewModel
         public static Boolean ServiceStop(String strServiceName, TimeSpan tsWait)
         {
             Boolean blnSuccess = false;
-            ServiceController oSC = new ServiceController(strServiceName);
+            using ServiceController oSC = new ServiceController(strServiceName);
             if ((oSC != null) && (oSC.Status == ServiceControllerStatus.Running))
             {
                 try
