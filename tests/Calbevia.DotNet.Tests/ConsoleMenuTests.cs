@@ -33,7 +33,7 @@ public static class Program
         if (args[0] == ""menu"")
         {
             var menu = new OnScreenMenu();
-            foreach (var c in ""0123456789ABCDEFGHIJKLMO"")
+            foreach (var c in args[1])
             {
                 menu.Add((ConsoleKey)Enum.Parse(typeof(ConsoleKey), char.IsDigit(c) ? ""D"" + c : c.ToString()), ""Action "" + c, (k, s) => Console.WriteLine(""ran "" + s));
             }
@@ -134,7 +134,7 @@ public static class Program
         public void OnScreenMenu_DrawsOnlyOnChanges_AndPagesToTheLastAction()
         {
             const string HEADER = "Please select one of the following options :";
-            Start("menu");
+            Start("menu 0123456789ABCDEFGHIJKLMO");
             Type("", "for next page");
             Thread.Sleep(1000);
             Assert.Equal(1, Count(HEADER));
@@ -143,11 +143,28 @@ public static class Program
             Assert.Equal(0, Count("O - Action O"));
             Type("n", HEADER);
             Type("o", "O - Action O");
-            Type("q", "ran Action O");
+            Type("p", "ran Action O");
+            Type("q", "D0 - Action 0", 2);
 
             WaitForExit();
-            Assert.Equal(3, Count(HEADER));
+            Assert.Equal(4, Count(HEADER));
             Assert.Equal(2, Count("O - Action O"));
+        }
+
+        [Fact]
+        public void OnScreenMenu_FullPageWithAnActionOnQ_HasNoEmptyPage_AndQuitsOnEscape()
+        {
+            // 23 actions fill a page; the quit and paging commands take no line of it.
+            Start("menu 0123456789ABCDEFGHIJKLQ");
+            Type("", CURSOR_REQUEST);
+            Thread.Sleep(1000);
+            Type("n", "Q - Action Q");
+            Thread.Sleep(1000);
+            Type("q", "Q - Action Q");
+            Type("\x1b", "ran Action Q");
+
+            WaitForExit();
+            Assert.Equal(2, Count("Please select one of the following options :"));
         }
 
         [Fact]

@@ -73,7 +73,7 @@ namespace Calbevia.DotNet.CLI
         /// <summary>
         /// Total number of lines used by the user's menu options.
         /// </summary>
-        public int TotalLines => m_lstMenuItems.Count - SystemLinesCount;
+        public int TotalLines => m_lstMenuItems.Count - SystemLinesCount - CommandLinesCount;
 
         /// <summary>
         /// Total number of pages used to display the user's menu options.
@@ -230,13 +230,13 @@ namespace Calbevia.DotNet.CLI
         /// <returns>An array of quit keys.</returns>
         private ConsoleKey[] GetQuitKeys()
         {
-            // If no quit entry exists, Q is registered as the quit key here. This throws
-            // ArgumentException if Q is already bound to another entry.
-            ConsoleKey[] vQuitKeys = new ConsoleKey[] { ConsoleKey.Q };
+            // If no quit entry exists, Q is registered as the quit key here, or Escape when Q is
+            // already bound to another entry.
+            ConsoleKey[] vQuitKeys = new ConsoleKey[] { m_lstMenuItems.Where(t => t.Item1 == ConsoleKey.Q).Count() == 0 ? ConsoleKey.Q : ConsoleKey.Escape };
             IEnumerable<Tuple<ConsoleKey, string, ActionType, Action<ConsoleKey, string>>> vPageQuitKeys = m_lstMenuItems.Where(t => t.Item3 == ActionType.Quit);
             if (vPageQuitKeys.Count() == 0)
             {
-                AddQuit(ConsoleKey.Q);
+                AddQuit(vQuitKeys[0]);
             }
             else
             {
