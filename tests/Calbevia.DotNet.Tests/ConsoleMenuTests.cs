@@ -22,10 +22,12 @@ namespace Calbevia.DotNet.Tests
 
         private const string PROGRAM_SOURCE = @"
 using System;
+using System.Collections.Generic;
 using System.Net;
 using Calbevia.DotNet.CLI;
 using Calbevia.DotNet.IO;
 public class Target { public IPAddress Address { get; set; } public int Port { get; set; } }
+public class Holder { public IDisposable Sink { get; set; } public List<string> Tags { get; set; } public Dictionary<string, List<int>> Values { get; set; } }
 public static class Program
 {
     public static void Main(string[] args)
@@ -39,11 +41,17 @@ public static class Program
             }
             menu.Run();
         }
-        else
+        else if (args[0] == ""edit"")
         {
             var target = new Target { Port = 80 };
             ConsoleTypeEditorMenu.FromType(target).Run();
             Console.WriteLine(""result {0}:{1}"", target.Address, target.Port);
+        }
+        else
+        {
+            ConsoleTypeEditorMenu.FromType(new Holder { Tags = new List<string> { null }, Values = new Dictionary<string, List<int>> { { ""k"", null } } })
+                .AddField<int>(0, ConsoleKey.D5, ""Count"", n => true, () => 7, null).Run();
+            Console.WriteLine(""done"");
         }
     }
 }";
@@ -179,6 +187,27 @@ public static class Program
             Type("q", "Address [System.Net.IPAddress] = 192.168.7.7");
 
             Assert.Contains("result 192.168.7.7:80", WaitForExit());
+        }
+
+        [Fact]
+        public void ConsoleTypeEditorMenu_OpensNullItemsAndEmptyLists_ListsAnInterfaceItCannotCreate_AndRetriesATypedField()
+        {
+            // Tags holds a null item and Values a null list, opened empty; the Sink interface can't
+            // be created, so its key opens nothing; Count refuses text that is no number.
+            Start("holder");
+            Type("1", "0) Sink [System.IDisposable] = Sink");
+            Type("b", "0) Item [0] [System.String] = ");
+            Type("2", "Q) Quit", 2);
+            Type("0", "0) KeyValue [k] [System.Collections.Generic.List`1[System.Int32]] = KeyValue [k]");
+            Type("b", "B) Back", 4);
+            Type("b", "B) Back", 6);
+            Type("0", "Q) Quit", 3);
+            Type("5", "Q) Quit", 4);
+            Type("x\r", "Count : " + CURSOR_REQUEST);
+            Type("\r", "Count : " + CURSOR_REQUEST, 2);
+            Type("q", "Q) Quit", 5);
+
+            Assert.Contains("done", WaitForExit());
         }
     }
 }

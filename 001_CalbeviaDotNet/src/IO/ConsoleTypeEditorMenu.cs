@@ -17,8 +17,8 @@ namespace Calbevia.DotNet.IO
     public class ConsoleTypeEditorMenu
     {
         /// <summary>
-        /// Starts on page 0. Menu and Run index Options[CurrentPage], so page 0 must exist before
-        /// either is used.
+        /// Starts on page 0. Menu and Run index Options[CurrentPage], so the constructor creates page
+        /// 0, which stays empty for an empty list or a type with no public properties.
         /// </summary>
         private int m_nPage = 0;
         public Func<string> PrintObjectHeader { get; private set; }
@@ -52,6 +52,7 @@ namespace Calbevia.DotNet.IO
         {
             PrintObjectHeader = printEditedObject;
             Options = new Dictionary<int, Dictionary<ConsoleKey, ConsoleTypeEditorOption>>();
+            Options.Add(0, new Dictionary<ConsoleKey, ConsoleTypeEditorOption>());
             AddOp(ConsoleKey.P, "Previous", (s) => { CurrentPage = (CurrentPage > 0 ? CurrentPage - 1 : 0); return true; }, null, null);
             AddOp(ConsoleKey.M, "Menu", (s) => { Console.WriteLine(Menu); return true; }, null, null);
             // Options.Count includes page -1, so the last content page is Count - 2. For example,
@@ -199,21 +200,31 @@ namespace Calbevia.DotNet.IO
         private void AddTypeProperty(int nPage, ConsoleKey oOptionKey, Type propType, string strPropName, Func<object, bool> fnPropSetter, Func<object> fnPropGetter, Func<object> fnPropDefaultVal)
         {
             // Values that aren't primitive open a sub-menu rather than being edited as text. A
-            // null value is replaced first, so the type needs a parameterless constructor.
+            // null value is replaced first by a new instance; where none can be made or set (an
+            // interface, no parameterless constructor, a read-only property) the entry opens nothing.
             if (!IsPrimitiveType(propType))
             {
                 var propVal = fnPropGetter();
                 if (propVal == null)
                 {
-                    var newVal = Activator.CreateInstance(propType);
-                    fnPropSetter(newVal);
-                    propVal = newVal;
+                    try
+                    {
+                        var newVal = Activator.CreateInstance(propType);
+                        fnPropSetter(newVal);
+                        propVal = newVal;
+                    }
+                    catch (Exception ex)
+                    {
+                    }
                 }
                 AddOp(nPage, oOptionKey, strPropName + " [" + propType.ToString()+ "]", (op) =>
                 {
                     // The sub-menu is built on each key press from the captured object, so it
                     // reflects that object's current properties.
-                    FromType(propVal, true).Run();
+                    if (propVal != null)
+                    {
+                        FromType(propVal, true).Run();
+                    }
                     return true;
                 }, () => strPropName, null);
             }
@@ -277,12 +288,19 @@ namespace Calbevia.DotNet.IO
                 set
                 {
                     _genericFieldSetter = value;
-                    // The converter is captured once, when the setter is assigned. Conversion
-                    // exceptions in this wrapper are not caught, so they propagate to Run.
+                    // The converter is captured once, when the setter is assigned. A conversion
+                    // or setter exception is reported as false, which makes Run prompt again.
                     var conv = TypeDescriptor.GetConverter(typeof(U));
                     FieldSetter = new Func<string, bool>((s) =>
                     {
-                        return _genericFieldSetter((U)conv.ConvertFromString(s));
+                        try
+                        {
+                            return _genericFieldSetter((U)conv.ConvertFromString(s));
+                        }
+                        catch (Exception ex)
+                        {
+                            return false;
+                        }
                     });
                 }
             }
@@ -314,7 +332,10 @@ namespace Calbevia.DotNet.IO
             if (typeof(IDictionary).IsAssignableFrom(instanceType))
             {
                 var dict = instance as IDictionary;
-                foreach (DictionaryEntry prop in dict)
+                // A null value takes the dictionary's declared value type. The entries are copied
+                // first, as replacing a null value changes the dictionary.
+                var valueType = instanceType.GetGenericArguments().LastOrDefault() ?? typeof(object);
+                foreach (DictionaryEntry prop in dict.Keys.Cast<object>().Select(k => new DictionaryEntry(k, dict[k])).ToList())
                 {
                     // Ten entries fit on a page, on digit keys 0 to 9. For example, index 23 is
                     // page 2, key D3.
@@ -323,7 +344,7 @@ namespace Calbevia.DotNet.IO
                     var conv = TypeDescriptor.GetConverter(prop.Key.GetType());
                     // The key's text is shown in the label. The getter looks the value up in the
                     // dictionary, so an edited entry shows its new value.
-                    oUserMenu.AddTypeProperty(nOpPage, FromInt32(nOption), prop.Value.GetType(), "KeyValue [" + conv.ConvertToString(prop.Key)+"]", (o) =>
+                    oUserMenu.AddTypeProperty(nOpPage, FromInt32(nOption), prop.Value?.GetType() ?? valueType, "KeyValue [" + conv.ConvertToString(prop.Key)+"]", (o) =>
                     {
                         dict[prop.Key] = o;
                         return true;
@@ -337,13 +358,15 @@ namespace Calbevia.DotNet.IO
             else if (typeof(IList).IsAssignableFrom(instanceType))
             {
                 var list = instance as IList;
+                // A null item takes the list's declared item type.
+                var itemType = instanceType.IsArray ? instanceType.GetElementType() : (instanceType.GetGenericArguments().FirstOrDefault() ?? typeof(object));
                 // nItem copies the loop index so each closure keeps its own element index.
                 for (nIndex = 0; nIndex < list.Count; nIndex++)
                 {
                     int nItem = nIndex;
                     int nOpPage = nIndex / 10;
                     int nOption = nIndex % 10;
-                    oUserMenu.AddTypeProperty(nOpPage, FromInt32(nOption), list[nIndex].GetType(), String.Format("Item [{0}]", nIndex), (o) =>
+                    oUserMenu.AddTypeProperty(nOpPage, FromInt32(nOption), list[nIndex]?.GetType() ?? itemType, String.Format("Item [{0}]", nIndex), (o) =>
                     {
                         list[nItem] = o;
                         return true;
