@@ -131,9 +131,9 @@ namespace Calbevia.ACMServer.MipPlugin.Settings
 
             try
             {
-                // FileMode.Create truncates any existing file before writing. A failure partway
-                // through can leave a partial file, which the next read rejects through its catch.
-                using (FileStream fs = File.Open(Path.Combine(pluginDir, PluginCacheFileName), FileMode.Create, FileAccess.Write, FileShare.Read))
+                // Written to a temporary file that then replaces the cache, so a failure partway
+                // through leaves the old cache whole.
+                using (FileStream fs = File.Open(Path.Combine(pluginDir, PluginCacheFileName) + ".tmp", FileMode.Create, FileAccess.Write, FileShare.Read))
                 using (StreamWriter sw = new StreamWriter(fs))
                 {
                     var serializer = JsonSerializer.Create(new JsonSerializerSettings
@@ -149,6 +149,8 @@ namespace Calbevia.ACMServer.MipPlugin.Settings
                     sw.WriteLine(jcache.ToString(Formatting.Indented));
                     sw.Close();
                 }
+
+                ACMSPluginSettings.ReplaceWithWritten(Path.Combine(pluginDir, PluginCacheFileName) + ".tmp", Path.Combine(pluginDir, PluginCacheFileName));
             }
             catch (Exception e)
             {
@@ -252,7 +254,8 @@ namespace Calbevia.ACMServer.MipPlugin.Settings
 
             try
             {
-                using (FileStream fs = File.Open(Path.Combine(pluginDir, IconCacheFileName), FileMode.Create, FileAccess.Write, FileShare.Read))
+                // Written to a temporary file that then replaces the cache, as the plugin cache is.
+                using (FileStream fs = File.Open(Path.Combine(pluginDir, IconCacheFileName) + ".tmp", FileMode.Create, FileAccess.Write, FileShare.Read))
                 using (StreamWriter sw = new StreamWriter(fs))
                 {
                     var serializer = JsonSerializer.Create(new JsonSerializerSettings
@@ -268,6 +271,8 @@ namespace Calbevia.ACMServer.MipPlugin.Settings
                     sw.WriteLine(jcache.ToString(Formatting.Indented));
                     sw.Close();
                 }
+
+                ACMSPluginSettings.ReplaceWithWritten(Path.Combine(pluginDir, IconCacheFileName) + ".tmp", Path.Combine(pluginDir, IconCacheFileName));
             }
             catch (Exception e)
             {

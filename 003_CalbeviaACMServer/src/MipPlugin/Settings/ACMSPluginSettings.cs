@@ -513,14 +513,7 @@ namespace Calbevia.ACMServer.MipPlugin.Settings
                     } // using
                 } // using
 
-                if ( File.Exists( strConfigFile ) )
-                {
-                    File.Replace( strConfigFile + ".tmp", strConfigFile, null );
-                }
-                else
-                {
-                    File.Move( strConfigFile + ".tmp", strConfigFile );
-                } // else
+                ReplaceWithWritten( strConfigFile + ".tmp", strConfigFile );
             }
             catch ( Exception fnEx )
             {
@@ -529,6 +522,22 @@ namespace Calbevia.ACMServer.MipPlugin.Settings
                 throw;
             } // catch
         } // WriteJsonConfig
+
+        /// <summary>
+        /// Puts a fully written temporary file in the place of a settings or cache file, so a
+        /// failed write leaves the old file whole.
+        /// </summary>
+        internal static void ReplaceWithWritten( string strTempFile, string strFile )
+        {
+            if ( File.Exists( strFile ) )
+            {
+                File.Replace( strTempFile, strFile, null );
+            }
+            else
+            {
+                File.Move( strTempFile, strFile );
+            } // else
+        } // ReplaceWithWritten
 
         private static PluginDefinition s_oPluginDef;
 
