@@ -392,10 +392,11 @@ namespace VideoOS.ACMServer.Wizard.ACMServerModel
                 catch (Exception ex)
                 {
                     Logger.Error(ex, "ERROR InstallToDisk CreateDirectory");
+                    // Forced and run first, as for a failed copy.
+                    UninstallFromDisk(strCalbeviaMIPPluginFolder, true);
                     bResult = false;
                     IsSuccessfulOperation = false;
                     OperationErrorMessage = string.Format(Resources.PluginDefinition_OperationalError_ErrorCopyingFiles, strTargetDirectory);
-                    UninstallFromDisk(strCalbeviaMIPPluginFolder, false);
                     return bResult;
                 }
                 #pragma warning restore CS0168
