@@ -69,7 +69,7 @@ public static class Program
         /// </summary>
         private static string KeyFile([CallerFilePath] string thisFile = null)
         {
-            return Path.Combine(Path.GetDirectoryName(thisFile), "..", "..", "001_CalbeviaDotNet", "Calbevia.DotNet.snk");
+            return Path.Combine(Path.GetDirectoryName(thisFile), "..", "..", "Calbevia.DotNet", "Calbevia.DotNet.snk");
         }
 
         /// <summary>
