@@ -88,7 +88,7 @@ namespace Calbevia.DotNet.CLI
                 // footer give 23 per page, so 50 / 23 = 2 remainder 4, which is 3 pages. If the
                 // headers and footers use every line, the divisor is zero and this throws
                 // DivideByZeroException.
-                return ((int)Math.DivRem(TotalLines, (LinesPerPage - SystemLinesCount), out nRemaining)) + ((nRemaining == 0) ? 0 : 1);
+                return Math.DivRem(TotalLines, (LinesPerPage - SystemLinesCount), out nRemaining) + ((nRemaining == 0) ? 0 : 1);
             }
         }
 

@@ -402,7 +402,6 @@ namespace Calbevia.DotNet.IO
                 // Properties are sorted by name so the page and key assignment stays stable
                 // between runs.
                 var enumProperties = instanceType.GetProperties().OrderBy(p => p.Name);
-                var nCount = enumProperties.Count();
 
                 foreach (var prop in enumProperties)
                 {
