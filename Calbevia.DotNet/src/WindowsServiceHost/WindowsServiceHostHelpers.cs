@@ -24,9 +24,9 @@ namespace Calbevia.DotNet.WindowsServiceHost
         public static string[] GetServicesBaseAddresses(IEnumerable<string> astrBaseAddresses, bool fUseHttpListenerSyntax = false)
         {
             List<string> lstrConfiguredBaseAddresses = new List<string>();
-            foreach (var bla in astrBaseAddresses.GetLocalhostUris(fUseHttpListenerSyntax).ToList().Select(u => new { Scheme = u.Split(':')[0], Url = u }).GroupBy(u => u.Scheme, u => u.Url))
+            foreach (var schemeUrls in astrBaseAddresses.GetLocalhostUris(fUseHttpListenerSyntax).ToList().Select(u => new { Scheme = u.Split(':')[0], Url = u }).GroupBy(u => u.Scheme, u => u.Url))
             {
-                lstrConfiguredBaseAddresses.Add(bla.First().ToString());
+                lstrConfiguredBaseAddresses.Add(schemeUrls.First().ToString());
             }
             return lstrConfiguredBaseAddresses.ToArray();
         }
