@@ -511,7 +511,7 @@ namespace Calbevia.DotNet.Interop
         public static void UpdateHttpNamespaceAcl(Func<bool, string[]> fnGetServiceBaseAddresses)
         {
             // The /* is used for URL's which should include the local user and all other users (e.g. http://+:80/MyPath/).
-            // The * sign indicates that the server should register for all hostnames that specifically map to the specified Int16 number.
+            // The * sign indicates that the server should register for all hostnames that specifically map to the specified port number.
             // This offers flexibility in your configuration; the * sign should not be used to map all ports.
             //
             // https://msdn.microsoft.com/en-us/library/windows/desktop/cc307237.aspx

@@ -730,7 +730,7 @@ namespace Calbevia.DotNet.Wmi
         private const string WMI_QUERY_SELECT = "select * from {0} {1}";
 
         /// <summary>
-        /// The shown code does not use this format string; conversions go through
+        /// This format string is not used; conversions go through
         /// ManagementDateTimeConverter.
         /// </summary>
         private const string FMT_DATETIME_UTC = "yyyyMMddHHmmss.FFFFFFzzz";
