@@ -228,51 +228,51 @@ namespace VideoOS.ACMServer.Wizard.ACMServerViewModel
 
             // Contemplate if the entire operation was successful or not.
 
-// First inform that installations/uninstallations has terminated.
-m_strDisplayName = Resources.WhatsGoingToHappenView_DisplayTitle_OperationsCompleted;
-FirePropertyChanged("DisplayName");
+            // First inform that installations/uninstallations has terminated.
+            m_strDisplayName = Resources.WhatsGoingToHappenView_DisplayTitle_OperationsCompleted;
+            FirePropertyChanged("DisplayName");
 
-// Success is read back from each plugin's own IsSuccessfulOperation flag set by InstallToDisk or
-// Remove, not from whether an exception was caught.
-bool fHasFailedInstalls = BusinessObject.ServerPluginsToInstall.SelectMany(s => s.Plugins).Where(p => p.IsSuccessfulOperation == false).Count() > 0;
-bool fHasFailedUninstalls = BusinessObject.ServerPluginsToUninstall.SelectMany(s => s.Plugins).Where(p => p.IsSuccessfulOperation == false).Count() > 0;
+            // Success is read back from each plugin's own IsSuccessfulOperation flag set by InstallToDisk or
+            // Remove, not from whether an exception was caught.
+            bool fHasFailedInstalls = BusinessObject.ServerPluginsToInstall.SelectMany(s => s.Plugins).Where(p => p.IsSuccessfulOperation == false).Count() > 0;
+            bool fHasFailedUninstalls = BusinessObject.ServerPluginsToUninstall.SelectMany(s => s.Plugins).Where(p => p.IsSuccessfulOperation == false).Count() > 0;
 
-if (fHasFailedInstalls || fHasFailedUninstalls)
+            if (fHasFailedInstalls || fHasFailedUninstalls)
             {
-    // With errors the action label is cleared and ErrorMessage takes its place; each list label
-    // then reports its own outcome.
-    ActionToBePerfomedLabel = string.Empty;
-    IsInError = true;
-    ErrorMessage = Resources.WhatsGoingToHappenView_ErrorMessage_OperationCompletedWithErrors;
+                // With errors the action label is cleared and ErrorMessage takes its place; each list label
+                // then reports its own outcome.
+                ActionToBePerfomedLabel = string.Empty;
+                IsInError = true;
+                ErrorMessage = Resources.WhatsGoingToHappenView_ErrorMessage_OperationCompletedWithErrors;
 
 
-    if (fHasFailedInstalls)
+                if (fHasFailedInstalls)
                 {
-        PluginsToBeInstalledLabel = Resources.WhatsGoingToHappenView_PluginsToBeInstalled_InstalledWithErrors;
-    }
-    else
-    {
-        PluginsToBeInstalledLabel = Resources.WhatsGoingToHappenView_PluginsToBeInstalled_Installed;
-    }
-
-    if (fHasFailedUninstalls)
+                    PluginsToBeInstalledLabel = Resources.WhatsGoingToHappenView_PluginsToBeInstalled_InstalledWithErrors;
+                }
+                else
                 {
-        PluginsToBeUninstalledLabel = Resources.WhatsGoingToHappenView_PluginsToBeInstalled_UninstalledWithErrors;
-    }
-    else
-    {
-        PluginsToBeUninstalledLabel = Resources.WhatsGoingToHappenView_PluginsToBeInstalled_Uninstalled;
-    }
-}
-else
-{
-    ActionToBePerfomedLabel = Resources.WhatsGoingToHappenView_ActionToBePerformed_OperationsCompleted;
-    PluginsToBeInstalledLabel = Resources.WhatsGoingToHappenView_PluginsToBeInstalled_Installed;
-    PluginsToBeUninstalledLabel = Resources.WhatsGoingToHappenView_PluginsToBeInstalled_Uninstalled;
-}
+                    PluginsToBeInstalledLabel = Resources.WhatsGoingToHappenView_PluginsToBeInstalled_Installed;
+                }
 
-// Base finish runs last, after every label reflects the final outcome.
-base.OnFinish();
+                if (fHasFailedUninstalls)
+                {
+                    PluginsToBeUninstalledLabel = Resources.WhatsGoingToHappenView_PluginsToBeInstalled_UninstalledWithErrors;
+                }
+                else
+                {
+                    PluginsToBeUninstalledLabel = Resources.WhatsGoingToHappenView_PluginsToBeInstalled_Uninstalled;
+                }
+            }
+            else
+            {
+                ActionToBePerfomedLabel = Resources.WhatsGoingToHappenView_ActionToBePerformed_OperationsCompleted;
+                PluginsToBeInstalledLabel = Resources.WhatsGoingToHappenView_PluginsToBeInstalled_Installed;
+                PluginsToBeUninstalledLabel = Resources.WhatsGoingToHappenView_PluginsToBeInstalled_Uninstalled;
+            }
+
+            // Base finish runs last, after every label reflects the final outcome.
+            base.OnFinish();
         }
     }
 }
