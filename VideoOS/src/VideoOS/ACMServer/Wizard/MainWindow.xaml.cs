@@ -72,13 +72,13 @@ namespace VideoOS.ACMServer.Wizard
         /// <summary>
         /// The list order is the page order. Only the welcome step starts out as visited.
         /// </summary>
-        private static List<CompleteStep<ACMServerWizardState>> CreateACMServerSteps(ACMServerWizardState o)
+        private static List<CompleteStep<ACMServerWizardState>> CreateACMServerSteps(ACMServerWizardState businessObject)
         {
 #region Create ViewModels.
-            var welcomeStepViewModel = new WelcomeStepViewModel(o);
-            var addACMServerViewModel = new AddACMServerViewModel(o);
-            var listACMServerViewModel = new ListACMServerViewModel(o);
-            var summaryStepViewModel = new WhatsGoingToHappenViewModel(o);
+            var welcomeStepViewModel = new WelcomeStepViewModel(businessObject);
+            var addACMServerViewModel = new AddACMServerViewModel(businessObject);
+            var listACMServerViewModel = new ListACMServerViewModel(businessObject);
+            var summaryStepViewModel = new WhatsGoingToHappenViewModel(businessObject);
 #endregion Create ViewModels.
 
             return new List<CompleteStep<ACMServerWizardState>>

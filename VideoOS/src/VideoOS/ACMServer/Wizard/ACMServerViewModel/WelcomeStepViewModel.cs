@@ -13,7 +13,7 @@ namespace VideoOS.ACMServer.Wizard.ACMServerViewModel
     /// </summary>
     public class WelcomeStepViewModel : WizardStepViewModelBase<ACMServerWizardState>
     {
-        public WelcomeStepViewModel(ACMServerWizardState c) : base(c)
+        public WelcomeStepViewModel(ACMServerWizardState businessObject) : base(businessObject)
         {
         }
 

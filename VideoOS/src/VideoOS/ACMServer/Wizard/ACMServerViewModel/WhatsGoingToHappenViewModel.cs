@@ -22,7 +22,7 @@ namespace VideoOS.ACMServer.Wizard.ACMServerViewModel
         private string              m_strPluginsToBeInstalled = Resources.WhatsGoingToHappenView_PluginsToBeInstalled_ToBeInstalled;
         private string              m_strPluginsToBeUninstalled = Resources.WhatsGoingToHappenView_PluginsToBeInstalled_ToBeUninstalled;
 
-        public WhatsGoingToHappenViewModel(ACMServerWizardState c) : base(c)
+        public WhatsGoingToHappenViewModel(ACMServerWizardState businessObject) : base(businessObject)
         {
         }
 
