@@ -107,11 +107,11 @@ namespace VideoOS.ACMServer.Wizard.ACMServerViewModel
             ActionToBePerfomedLabel = Resources.WhatsGoingToHappenView_ActionToBePerformed_IsBeingPerformed;
 
             // Check for critical errors before installing/uninstalling any plugins.
-            string strEventServicePath = Calbevia.DotNet.XProtect.XProtectInfo.XProtectEventServerServiceName;
+            string strEventServiceName = Calbevia.DotNet.XProtect.XProtectInfo.XProtectEventServerServiceName;
             string strMIPPluginsFolder = Calbevia.DotNet.XProtect.XProtectInfo.MIPPluginFolder;
 
             // These errors should never happen but it's good to be safe and not apply a MIP plugin if something goes wrong forcing the plugin installations to fail.
-            if (string.IsNullOrEmpty(strEventServicePath))
+            if (string.IsNullOrEmpty(strEventServiceName))
             {
                 // Setting IsInError before ErrorMessage means each plugin below copies the
                 // service-not-found message rather than an empty one.
