@@ -59,14 +59,12 @@ namespace VideoOS.ACMServer.Wizard
             var wizardViewModelT = new WizardViewModel<ACMServerWizardState>();
             var steps = CreateACMServerSteps(wizardViewModelT.BusinessObject);
             wizardViewModelT.ProvideSteps(steps);
-            var wizardView =
-                new WizardView
-                {
-                    Height = 360,
-                    Width = 480,
-                    DataContext = wizardViewModelT
-                };
-            return wizardView;
+            return new WizardView
+            {
+                Height = 360,
+                Width = 480,
+                DataContext = wizardViewModelT
+            };
         }
 
         /// <summary>
