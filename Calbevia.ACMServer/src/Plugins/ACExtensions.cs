@@ -30,8 +30,7 @@ namespace Calbevia.ACMServer.Plugins
             // modified.
             self.Key = self.Key ?? "";
             self.Value = self.Value ?? "";
-            var ret = new ACProperty(self.Key, self.Value);
-            return ret;
+            return new ACProperty(self.Key, self.Value);
         }
 
         public static IEnumerable<ACProperty> ToAC(this IEnumerable<ACMSProperty> self)

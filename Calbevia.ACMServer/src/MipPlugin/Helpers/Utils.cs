@@ -56,7 +56,7 @@ namespace Calbevia.ACMServer.MipPlugin.Helpers
         }
 
         public static string NLogConfigFileName => @"VideoOS.ACMServer.PluginNLog.xml";
-        public static string NLogConfigFilePath => @"" + Path.Combine(AppLocalPath, NLogConfigFileName);
+        public static string NLogConfigFilePath => Path.Combine(AppLocalPath, NLogConfigFileName);
 
         #endregion
 
@@ -74,7 +74,7 @@ namespace Calbevia.ACMServer.MipPlugin.Helpers
                 throw new ArgumentException("Null plugin definition");
             }
 
-            var client = new ACMServerClient(pluginDef.Uri, pluginDef.Username, pluginDef.Password, useEventing)
+            return new ACMServerClient(pluginDef.Uri, pluginDef.Username, pluginDef.Password, useEventing)
             {
                 GetPluginFunc = id =>
                 {
@@ -83,7 +83,6 @@ namespace Calbevia.ACMServer.MipPlugin.Helpers
                     return pluginDef.Plugins.Where(p => p.Id == id).FirstOrDefault();
                 }
             };
-            return client;
         }
 
         #endregion

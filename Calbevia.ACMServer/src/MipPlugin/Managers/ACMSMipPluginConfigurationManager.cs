@@ -187,10 +187,7 @@ namespace Calbevia.ACMServer.MipPlugin.Managers
                 Logger.Trace( "StartFetchPersonalizedConfiguration()" );
 
                 // Returns the server's acceptance flag. Any failure reports false.
-                var oConfigVer = this.System.Client.SystemStartFetchPersonalizedConfiguration( this.System.Id, userName, password, configVersion ).Result;
-                
-
-                return ( oConfigVer );
+                return ( this.System.Client.SystemStartFetchPersonalizedConfiguration( this.System.Id, userName, password, configVersion ).Result );
             }
             catch ( Exception ec )
             {
