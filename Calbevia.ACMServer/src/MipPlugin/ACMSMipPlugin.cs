@@ -273,12 +273,12 @@ namespace Calbevia.ACMServer.MipPlugin
 
                 // The lookup is case-insensitive and takes only the first matching key. A missing
                 // or empty name sends the code to the error listing below.
-                string strConnProfileName = properties?.Where(p => string.Equals(p.Key, "ConnectionProfileName", StringComparison.OrdinalIgnoreCase)).FirstOrDefault()?.Value;
+                string strConnProfileName = properties?.Where(p => string.Equals(p.Key, Constants.CONN_PROFILE_PROP_NAME, StringComparison.OrdinalIgnoreCase)).FirstOrDefault()?.Value;
                     
                 // Do we have an existing connection profile? 
                 if (!string.IsNullOrEmpty(strConnProfileName))
                 {
-                    var strConnProfDir = Path.Combine("C:\\ProgramData\\VideoOS\\ACMServers", ACMSPluginSettings.Definition.Type, strConnProfileName);
+                    var strConnProfDir = Path.Combine(Constants.PROFILES_ROOT_DIR, ACMSPluginSettings.Definition.Type, strConnProfileName);
                     
                     if (Directory.Exists(strConnProfDir))
                         def = ACMSPluginSettings.ReadJsonConfigSettings(strConnProfDir);
@@ -299,7 +299,7 @@ namespace Calbevia.ACMServer.MipPlugin
 
                     try
                     {
-                        var strConnProfilesDir = Path.Combine("C:\\ProgramData\\VideoOS\\ACMServers", ACMSPluginSettings.Definition.Type);
+                        var strConnProfilesDir = Path.Combine(Constants.PROFILES_ROOT_DIR, ACMSPluginSettings.Definition.Type);
 
                         if (Directory.Exists(strConnProfilesDir))
                             availableConectionProfileNames = Directory.EnumerateDirectories(strConnProfilesDir, "*", SearchOption.TopDirectoryOnly).Select(p => new DirectoryInfo(p).Name);
@@ -312,7 +312,7 @@ namespace Calbevia.ACMServer.MipPlugin
 
                     Logger.Error($"ACMSMipPlugin.ValidateProperties() - " + strErrMsg);
 
-                    result = new ACMSPropertyValidationResult("ConnectionProfileName", strErrMsg);
+                    result = new ACMSPropertyValidationResult(Constants.CONN_PROFILE_PROP_NAME, strErrMsg);
                 }
             }
             catch (Exception ex)

@@ -184,7 +184,7 @@ namespace Calbevia.ACMServer.MipPlugin
         {
             // Looks up the key case-sensitively. A missing, null or unparsable value turns metrics
             // off.
-            string s = properties?.Where(p => string.Equals(p.Key, "DiagnosticsPerformanceMetricsEnabled")).Select(p => p.Value).FirstOrDefault();
+            string s = properties?.Where(p => string.Equals(p.Key, Constants.DIAGNOSTICS_PERFORMANCE_METRICS_ENABLED_NAME)).Select(p => p.Value).FirstOrDefault();
             bool b = false;
             bool.TryParse(s, out b);
             ((ISystem)this).EventManager.DiagnosticsPerformanceMetricsEnabled = b;
@@ -195,7 +195,7 @@ namespace Calbevia.ACMServer.MipPlugin
             foreach (ACProperty p in properties)
             {
                 // Matches the profile key regardless of case, unlike the metrics key above.
-                if (string.Compare("ConnectionProfileName", p.Key, StringComparison.InvariantCultureIgnoreCase) == 0)
+                if (string.Compare(Constants.CONN_PROFILE_PROP_NAME, p.Key, StringComparison.InvariantCultureIgnoreCase) == 0)
                 {
                     return p;
                 }

@@ -408,7 +408,7 @@ namespace Calbevia.ACMServer.MipPlugin.Settings
 
 
 
-            string strPluginTypeDir = Path.Combine( @"C:\ProgramData\VideoOS\ACMServers", strPluginType );
+            string strPluginTypeDir = Path.Combine( Constants.PROFILES_ROOT_DIR, strPluginType );
 
             if ( !Directory.Exists( strPluginTypeDir ) )
             {
@@ -473,7 +473,7 @@ namespace Calbevia.ACMServer.MipPlugin.Settings
                 return ( oPluginDef );
             } // if
 
-            string pluginDir = Path.Combine( @"C:\ProgramData\VideoOS\ACMServers", s_oPluginDef.Type, connProfileName );
+            string pluginDir = Path.Combine( Constants.PROFILES_ROOT_DIR, s_oPluginDef.Type, connProfileName );
             oPluginDef = ReadJsonConfigSettings( pluginDir );
 
             if ( oPluginDef == null )
