@@ -451,9 +451,9 @@ namespace Calbevia.ACMServer.Plugins
             return new ACExternalCommand(self.Label, self.Command, self.Type, self.Order);
         }
 
-        public static ACMSExternalCommand ToACMS(this ACExternalCommand state)
+        public static ACMSExternalCommand ToACMS(this ACExternalCommand command)
         {
-            return new ACMSExternalCommand(state.Label, state.Command, state.Type, state.Order);
+            return new ACMSExternalCommand(command.Label, command.Command, command.Type, command.Order);
         }
 
         public static ACStatesChangedEventArgs ToAC(this ACMSStatesChangedEventArgs self)
